@@ -82,7 +82,7 @@ namespace NorreVan.SellaLia
 		/// Reads in chunks of 32 bytes from StartAddress until EndAddress. The first request is
 		/// always 32 bytes. Example: 0 to 100 reads 32, 32, 32 and 4.
 		/// </summary>
-		public static void Read(FTDICommunication FtdiComm, out byte[] data, sSettings settings, sV v)
+		public static void Read(FTDICommunication FtdiComm, out byte[] data, sSettings settings, BootloaderInfo v)
 		{
 			bool addressRangeEnd = false;
 			bool DataEnd = false;

@@ -72,7 +72,7 @@ namespace NorreVan.SellaLia
         public void FTDICommand(string Command, out byte[] receivedData)
         {
             int i = 0;
-            ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+            ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
 
             //	-----------------------------------------------------------------------------
             //	Building the Message
@@ -111,7 +111,7 @@ namespace NorreVan.SellaLia
                 // The buffer still holds the frame built above, so it is resent unchanged. The
                 // notification is registered again first so the retry's reply signals ready2Read.
                 receivedData = null;
-                ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+                ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
                 ftdiDevice.Write(writeBuffer, (uint)i);
                 if (ready2Read.WaitOne(1000, false)) //old timeoutvalue:5000
                 {
@@ -135,7 +135,7 @@ namespace NorreVan.SellaLia
             // MessageData[0] and [1] are covered by the CRC and sent, giving a seven-byte frame;
             // any further bytes copied in are overwritten by the CRC or left unsent.
             int i = 2;	// Count Adress&CRC with...
-            ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+            ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
 
             //	-----------------------------------------------------------------------------
             //	Building the Message
@@ -167,7 +167,7 @@ namespace NorreVan.SellaLia
                 //Check, if sent data was correct...
                 if (receivedData[1] == 0x01)
                 {
-                    ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+                    ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
                     ftdiDevice.Write(writeBuffer, (uint)i);
                     if (ready2Read.WaitOne(1000, true)) //old timeoutvalue:5000
                     {
@@ -180,7 +180,7 @@ namespace NorreVan.SellaLia
                 // No first reply: one resend with a fresh 1 s wait; receivedData stays null if
                 // that also times out.
                 receivedData = null;
-                ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+                ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
                 ftdiDevice.Write(writeBuffer, (uint)i);
                 if (ready2Read.WaitOne(1000, true)) //old timeoutvalue:5000
                 {
@@ -207,7 +207,7 @@ namespace NorreVan.SellaLia
             tc = new TimeSpan(0);
 
             //*******************************************************
-            ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+            ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
 
             t0 = DateTime.Now;
             //	-----------------------------------------------------------------------------
@@ -265,7 +265,7 @@ namespace NorreVan.SellaLia
                 tb = DateTime.Now.Subtract(t0);
                 DateTime time2reset = DateTime.Now;
                 ftdiDevice.ResetDevice();
-                ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+                ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
                 ftdiDevice.Write(writeBuffer, (uint)count);
 
                 if (ready2Read.WaitOne(250, true)) //old timeoutvalue:5000
@@ -294,7 +294,7 @@ namespace NorreVan.SellaLia
             cs = new CRC();
             cs.InitCRC(CRC.CRCCode.CRC_32);
 
-            ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, ready2Read);
+            ftdiDevice.SetEventNotification(FTEventMask.RxChar, ready2Read);
 
             //	-----------------------------------------------------------------------------
             //	Building the Message
@@ -392,10 +392,10 @@ namespace NorreVan.SellaLia
         protected virtual void InitFtdiDevice(ref FTDIAccess ftdiDev)
         {
             ftdiDev.ResetDevice();
-            ftdiDev.SetBaudRate(FTBaudRates.FT_Baud_57600);
-            ftdiDev.SetDataCharacteristics(FTWordLength.FT_WordLength_8, FTStopBits.FT_StopBits_1, FTPartity.FT_Parity_None);
+            ftdiDev.SetBaudRate(FTBaudRates.Baud57600);
+            ftdiDev.SetDataCharacteristics(FTWordLength.Bits8, FTStopBits.StopBit1, FTPartity.None);
             ftdiDev.SetTimeouts(15, 200); //15 ms
-            ftdiDev.SetFlowControl(FTFlowControl.FT_FlowControl_RTS_CTS);
+            ftdiDev.SetFlowControl(FTFlowControl.Cts);
         }
 
 

@@ -19,7 +19,7 @@ namespace NorreVan.SellaLia
 		/// <param name="settings"></param>
 		/// <param name="v"></param>
 		/// <param name="cpu"></param>
-		public static void Write(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, sV v, sCPU cpu)
+		public static void Write(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, BootloaderInfo v, sCPU cpu)
 		{
 			bool finished = false;
             byte[] dataBlock, Receivedata, prog = null;
@@ -123,7 +123,7 @@ namespace NorreVan.SellaLia
 			}
 		}
 
-        public static void Write(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, sV v, sCPU cpu, frmSellaLia Form, int cnt)
+        public static void Write(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, BootloaderInfo v, sCPU cpu, frmSellaLia Form, int cnt)
         {
             byte[] Receivedata;
             bool finished = false;
@@ -170,7 +170,7 @@ namespace NorreVan.SellaLia
                     Form.progressBar1.PerformStep();
 
                     counter += length;
-                    if ((ctrl + length) == data.Length)
+                    if ((ctrl + length) >= data.Length)
                     { finished = true; }
                     else
                     {
@@ -191,7 +191,7 @@ namespace NorreVan.SellaLia
             }
         }
 
-		public static void Read(FTDICommunication FtdiComm, out byte[] data, sSettings settings, sV v)
+		public static void Read(FTDICommunication FtdiComm, out byte[] data, sSettings settings, BootloaderInfo v)
 		{
 
 			bool finished = false, cancel = false;
@@ -252,7 +252,7 @@ namespace NorreVan.SellaLia
 			}
 		}
 
-		public static void ClearPage(FTDICommunication FtdiComm, sSettings settings, sV v, sCPU cpu, uint adr)
+		public static void ClearPage(FTDICommunication FtdiComm, sSettings settings, BootloaderInfo v, sCPU cpu, uint adr)
 		{
 			int ctrl = 0;
 			int blocksize;
@@ -342,7 +342,7 @@ namespace NorreVan.SellaLia
 			}
 		}
 
-		public static void WriteTestKonfig(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, sV v, sCPU cpu)
+		public static void WriteTestKonfig(FTDICommunication FtdiComm, ref byte[] data, sSettings settings, BootloaderInfo v, sCPU cpu)
 		{
 			bool finished = false;
 			byte[] dataBlock, Receivedata, progCMD;
@@ -405,7 +405,7 @@ namespace NorreVan.SellaLia
 								counter += length;
 
 
-								if (ctrl + length == data.Length)
+								if (ctrl + length >= data.Length)
 								{ finished = true; }
 								else
 								{
@@ -425,7 +425,7 @@ namespace NorreVan.SellaLia
 						Console.Write(". 1-ter Versuch page auf Adresse: {0} ", address.ToString());
 						counter += length;
 						// check if application/konfig is already written
-						if (ctrl + length == data.Length)
+						if (ctrl + length >= data.Length)
 						{ finished = true; }
 						else
 						{

@@ -52,9 +52,9 @@ namespace NorreVan.SellaLia
         /// <summary>
         /// Expects a lower-case 'v', a payload and four CRC bytes; a 20-byte message gives a
         /// 15-byte payload. Payload byte 0 selects the layout: 1 uses the old deserializer, while 2
-        /// and 3 share the sV layout. A wrong first byte, a bad CRC or any other version throws.
+        /// and 3 share the BootloaderInfo layout. A wrong first byte, a bad CRC or any other version throws.
         /// </summary>
-        public static void Version(ref Byte[] MessageBytes, out sV v)
+        public static void Version(ref Byte[] MessageBytes, out BootloaderInfo v)
         {
             CRC cs;
             cs = new CRC();
@@ -90,13 +90,13 @@ namespace NorreVan.SellaLia
                     ///////////////////////////////////////////////////////
                     case 2:
                         Console.WriteLine("Bootloader V2 detected");
-                        v = (sV)Serialize.RawDeserialize(tempMessageBytes, typeof(sV));
+                        v = (BootloaderInfo)Serialize.RawDeserialize(tempMessageBytes, typeof(BootloaderInfo));
                         break;
 
                     ///////////////////////////////////////////////////////
                     case 3: //resolved bug: Old Version software does not detect new Bootloader with v.o3.xx
                         Console.WriteLine("Bootloader V3 detected");
-                        v = (sV)Serialize.RawDeserialize(tempMessageBytes, typeof(sV));
+                        v = (BootloaderInfo)Serialize.RawDeserialize(tempMessageBytes, typeof(BootloaderInfo));
                         break;
 
                     ///////////////////////////////////////////////////////

@@ -9,7 +9,7 @@ namespace NorreVan.SellaLia
     {
         private static uint fwVersionGrenze = 21;
 
-        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V)
+        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V)
         {
             byte[] bData = null;
             try
@@ -57,8 +57,8 @@ namespace NorreVan.SellaLia
         /// </summary>
         /// <param name="FtdiComm">an initialized FTDICommunication object</param>
         /// <param name="Settings">an initialized sSettings object, containing the filename</param>
-        /// <param name="V">an initialized sV object, containing firmware version and data area information</param>
-        public static void Read(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V)
+        /// <param name="V">an initialized BootloaderInfo object, containing firmware version and data area information</param>
+        public static void Read(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V)
         {
             byte[] bData = null;
             byte[] bReply;
@@ -104,8 +104,8 @@ namespace NorreVan.SellaLia
         /// </summary>
         /// <param name="FtdiComm">an initialized FTDICommunication object</param>
         /// <param name="Settings">an initialized sSettings object, containing the filename</param>
-        /// <param name="V">an initialized sV object, containing firmware version and data area information</param>
-        public static void ReadKlartext(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V)
+        /// <param name="V">an initialized BootloaderInfo object, containing firmware version and data area information</param>
+        public static void ReadKlartext(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V)
         {
             byte[] bData = null;
             byte[] bReply;

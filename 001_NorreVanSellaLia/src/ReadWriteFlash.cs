@@ -1,5 +1,5 @@
 using System;
-using NorreVan.FTDI;
+using Torvavel.Common.Library.Zenlatro.FTDI;
 using System.Threading;
 using System.IO;
 using NorreVan.SellaLia;
@@ -16,7 +16,7 @@ namespace NorreVan.SellaLia
         /// command.
         /// </summary>
         private static uint fwVersionGrenze = 21;
-        public static sV V;
+        public static BootloaderInfo V;
 
         /// <summary>
         /// Control the programming of firmware onto the device
@@ -29,7 +29,7 @@ namespace NorreVan.SellaLia
         /// <summary>
         /// Programs the file after clearing page 0x6E80. cnt is passed on to Flash.Write.
         /// </summary>
-        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V, ref sCPU CPU, frmSellaLia Form, int cnt)
+        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V, ref sCPU CPU, frmSellaLia Form, int cnt)
         {
             byte[] data = null;
             // Calls with cnt above 3 throw before the file or the device is touched.
@@ -77,7 +77,7 @@ namespace NorreVan.SellaLia
                 if ("Rekursiv" != e.Message) throw new Exception(e.Message);
             }
         }
-        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V, ref sCPU CPU)
+        public static void Write(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V, ref sCPU CPU)
         {
             byte[] data = null;
             uint fwArtikel = Convert.ToUInt32(V.FirmwareVersion[0].ToString() + V.FirmwareVersion[1].ToString());
@@ -121,7 +121,7 @@ namespace NorreVan.SellaLia
             }
 
         }
-        public static void Read(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V)
+        public static void Read(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V)
         {
             byte[] data;
             uint fwArtikel = Convert.ToUInt32(V.FirmwareVersion[0].ToString() + V.FirmwareVersion[1].ToString());
@@ -163,7 +163,7 @@ namespace NorreVan.SellaLia
         /// <summary>
         /// Reads the configuration area to the file, then waits for Enter on the console.
         /// </summary>
-        public static void ReadKonfig(ref FTDICommunication FtdiComm, ref sSettings Settings, ref sV V)
+        public static void ReadKonfig(ref FTDICommunication FtdiComm, ref sSettings Settings, ref BootloaderInfo V)
         {
             byte[] data;
             uint fwArtikel = Convert.ToUInt32(V.FirmwareVersion[0].ToString() + V.FirmwareVersion[1].ToString());

@@ -7,7 +7,7 @@ namespace NorreVan.SellaLia
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 
-    using FTDIAccess;
+    using Torvavel.Common.Library.Zenlatro.FTDI;
     using WibuKeyLib;
 	
 	/// <summary>
@@ -61,7 +61,7 @@ namespace NorreVan.SellaLia
 		/// </summary>
 		static UInt16 UserPrivileges = 0;
 		public static sFTDIDeviceDescription[] FTDIDeviceList;
-		public static sV[] V;
+		public static BootloaderInfo[] V;
 		public static sCPU CPU;
 		public static sSettings mySettings;
 		public static sCentralDirectory CentralDirectory;
@@ -144,7 +144,7 @@ namespace NorreVan.SellaLia
 
 						// V is indexed in step with FTDIDeviceList, so a selected index is valid
 						// for both arrays.
-						V = new sV[FTDIDeviceList.Length];
+						V = new BootloaderInfo[FTDIDeviceList.Length];
 
 						// Each device is put into the bootloader only to read its version
 						// register, then released. A device whose first firmware version byte is
@@ -706,7 +706,7 @@ namespace NorreVan.SellaLia
 
 				for(int i=0; i <= FTDIDeviceList.Length - 1; i++)
 				{
-					System.Console.WriteLine("\n\r{0,2}. {1,-32} {2,10}", i+1, V[i].DeviceName, V[i].SerialNumber);
+					System.Console.WriteLine("\n\r{0,2}. {1,-32} {2,10}", i+1, Encoding.UTF8.GetString(V[i].DeviceName), V[i].SerialNumber);
 				}
 
 				System.Console.WriteLine("");

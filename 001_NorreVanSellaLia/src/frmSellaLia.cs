@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Text;
-using NorreVan.WibuKey;
+using WibuKeyLib;
 using System.Threading;
 using Torvavel.Common.Library.Zenlatro.FTDI;
 
@@ -148,7 +148,7 @@ namespace NorreVan.SellaLia
 					// Both arrays are recreated on each scan and share the index of
 					// FTDIDeviceList; deviceStatus starts all false.
 					deviceStatus=new bool[SellaLia.FTDIDeviceList.Length];
-					SellaLia.V=new sV[SellaLia.FTDIDeviceList.Length];
+					SellaLia.V=new BootloaderInfo[SellaLia.FTDIDeviceList.Length];
 					i=0;
 					while(i<SellaLia.FTDIDeviceList.Length)
 					{
@@ -545,7 +545,7 @@ namespace NorreVan.SellaLia
 			catch(Exception err)
 			{
 				// Wenn die Anzahl der gefundenen FTDI-Devices sich während der Datenübergabe ändert wird Exception ausgelöst und nicht weiter in if-Bedingung eingestiegen
-				if(err.Message.CompareTo("Number of FTDI - Devices has changed during reading the data of the devices. \nIn function FindFTDIDevices")!=0)
+				if(err.Message.CompareTo("The number of FTDI - devices has changed during reading the data of the devices. \nIn function FindFTDIDevices")!=0)
 				{
 					// Any other failure resets the form to the no-device state; AnzDev 0 makes the
 					// next tick that finds a device rebuild the list.

@@ -334,7 +334,7 @@ namespace NorreVan
                     br.Read(BinaryDataArray, 0, (int)CentralDirectory.Files[0].CompressedSize);
 
                     CRC crc = new CRC();
-                    crc.InitCRC(CRC.CRCCode.CRC32);
+                    crc.InitCRC(CRC.CRCCode.CRC_32);
                     // CRC-32 is taken over the stored bytes, before any unpacking.
                     uint kkk = (uint)crc.crctablefast(BinaryDataArray);
 
@@ -434,7 +434,7 @@ namespace NorreVan
                     br.Read(BinaryDataArray, 0, (int)CentralDirectory.Files[0].CompressedSize);
 
                     CRC crc = new CRC();
-                    crc.InitCRC(CRC.CRCCode.CRC32);
+                    crc.InitCRC(CRC.CRCCode.CRC_32);
                     uint kkk = (uint)crc.crctablefast(BinaryDataArray);
 
                     if (kkk == CentralDirectory.Files[0].CRC)

@@ -24,18 +24,21 @@ internal partial class Module
     //arguments    : void *p0
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurityAttribute()]
+    [DllImport("msvcrt")]
     public static extern unsafe void free (void *p0);
 
     //function     : malloc
     //arguments    : unsigned p0
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurityAttribute()]
+    [DllImport("msvcrt")]
     public static extern unsafe void *malloc (uint p0);
 
     //function     : realloc
     //arguments    : void *p0, unsigned p1
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurityAttribute()]
+    [DllImport("msvcrt")]
     public static extern unsafe void *realloc (void *p0, uint p1);
 
     //function     : LZRW_Decompression
@@ -177,6 +180,101 @@ internal partial class Module
         return destPos;
     }
 
+    //function     : LZRW_Compression
+    //arguments    : unsigned char *Source, unsigned char *Dest
+    //arguments    : unsigned short SourceSize
+    //returns      : unsigned short
+    public static unsafe ushort LZRW_Compression (Byte *Source, Byte *Dest, ushort SourceSize)
+    {
+        // Writes what LZRW_Decompression reads: flag 0, then groups of a control word (high byte
+        // first, one bit per token, top bit first) and up to 16 tokens. Dest holds SourceSize + 1
+        // bytes, enough for a stored copy behind flag 128 when packing doesn't make it smaller.
+        int *lastSeen = (int *)malloc (4096 * 4);
+        for (int h = 0; h < 4096; h++)
+            lastSeen[h] = -1;
+        int srcPos = 0;
+        int destPos = 3;
+        int controlPos = 1;
+        uint controlBits = 0;
+        int bitsUsed = 0;
+        bool stored = SourceSize == 0;
+        while (!stored && srcPos < SourceSize)
+        {
+            // A token takes at most 4 bytes and a new control word 2; past SourceSize - 1 the
+            // result could not be smaller than the input.
+            if (destPos + 6 >= (int)SourceSize)
+            {
+                stored = true;
+                break;
+            }
+            if (bitsUsed == 16)
+            {
+                *((Byte *)((long)Dest + controlPos)) = (Byte)(controlBits >> 8);
+                *((Byte *)((long)Dest + controlPos + 1)) = (Byte)controlBits;
+                controlPos = destPos;
+                destPos += 2;
+                controlBits = 0;
+                bitsUsed = 0;
+            }
+            Byte current = *((Byte *)((long)Source + srcPos));
+            int runLength = 1;
+            while (srcPos + runLength < SourceSize && runLength < 4111 && *((Byte *)((long)Source + srcPos + runLength)) == current)
+                runLength++;
+            int matchLength = 0;
+            int offset = 0;
+            if (runLength < 16 && srcPos + 3 <= SourceSize)
+            {
+                // The last place where the same three bytes began, found by their hash.
+                int hash = ((current << 8) ^ (*((Byte *)((long)Source + srcPos + 1)) << 4) ^ *((Byte *)((long)Source + srcPos + 2))) & 4095;
+                int candidate = lastSeen[hash];
+                lastSeen[hash] = srcPos;
+                offset = srcPos - candidate;
+                if (candidate >= 0 && offset <= 4095)
+                    while (matchLength < 18 && srcPos + matchLength < SourceSize && *((Byte *)((long)Source + candidate + matchLength)) == *((Byte *)((long)Source + srcPos + matchLength)))
+                        matchLength++;
+            }
+            if (runLength >= 16)
+            {
+                // Offset 0 marks a run: the length less 16 in 12 bits, then the byte.
+                controlBits |= (uint)(32768 >> bitsUsed);
+                *((Byte *)((long)Dest + destPos)) = 0;
+                *((Byte *)((long)Dest + destPos + 1)) = (Byte)((runLength - 16) >> 8);
+                *((Byte *)((long)Dest + destPos + 2)) = (Byte)(runLength - 16);
+                *((Byte *)((long)Dest + destPos + 3)) = current;
+                destPos += 4;
+                srcPos += runLength;
+            }
+            else if (matchLength >= 3)
+            {
+                // A 12-bit offset and the length less 3 in the low nibble.
+                controlBits |= (uint)(32768 >> bitsUsed);
+                *((Byte *)((long)Dest + destPos)) = (Byte)(offset >> 4);
+                *((Byte *)((long)Dest + destPos + 1)) = (Byte)(((offset & 15) << 4) | (matchLength - 3));
+                destPos += 2;
+                srcPos += matchLength;
+            }
+            else
+            {
+                *((Byte *)((long)Dest + destPos)) = current;
+                destPos++;
+                srcPos++;
+            }
+            bitsUsed++;
+        }
+        free ((void *)lastSeen);
+        if (stored || destPos >= (int)SourceSize)
+        {
+            *((Byte *)((long)Dest)) = 128;
+            for (int i = 0; i < SourceSize; i++)
+                *((Byte *)((long)Dest + i + 1)) = *((Byte *)((long)Source + i));
+            return (ushort)((uint)SourceSize + 1);
+        }
+        *((Byte *)((long)Dest)) = 0;
+        *((Byte *)((long)Dest + controlPos)) = (Byte)(controlBits >> 8);
+        *((Byte *)((long)Dest + controlPos + 1)) = (Byte)controlBits;
+        return (ushort)destPos;
+    }
+
     internal static int s_OutputFromInputWc274 = 0;
 
     internal static int s_InputFromBufWc274 = 0;
@@ -282,6 +380,126 @@ internal partial class Module
             }
             while (remaining > 0u);
         return value;
+    }
+
+    // SixPack (adaptive Huffman coding of literals and sliding-window copies): 256 literal
+    // codes, the end code, then 62 copy lengths (3 to 64) in each of six distance ranges whose
+    // distance follows the code in 4, 6, 8, 10, 12 or 14 bits.
+    internal const int SIX_TERMINATE = 256;
+    internal const int SIX_FIRSTCODE = 257;
+    internal const int SIX_MINCOPY = 3;
+    internal const int SIX_CODESPERRANGE = 62;
+    internal const int SIX_MAXCHAR = SIX_FIRSTCODE + 6 * SIX_CODESPERRANGE - 1;
+    internal const int SIX_SUCCMAX = SIX_MAXCHAR + 1;
+    internal const int SIX_TWICEMAX = 2 * SIX_MAXCHAR + 1;
+    internal const int SIX_ROOT = 1;
+    internal const int SIX_MAXFREQ = 2000;
+
+    internal static int[] s_copybits = new int[] { 4, 6, 8, 10, 12, 14 };
+
+    internal static int[] s_left = new int[SIX_MAXCHAR + 1];
+
+    internal static int[] s_right = new int[SIX_MAXCHAR + 1];
+
+    internal static int[] s_up = new int[SIX_TWICEMAX + 1];
+
+    internal static int[] s_freq = new int[SIX_TWICEMAX + 1];
+
+    //function     : six_initialize
+    public static void six_initialize ()
+    {
+        // Every node starts with frequency 1; node n has the children 2n and 2n + 1, and the
+        // leaves SIX_SUCCMAX + code hold the codes.
+        for (int i = 2; i <= SIX_TWICEMAX; i++)
+        {
+            s_up[i] = i / 2;
+            s_freq[i] = 1;
+        }
+        for (int i = 1; i <= SIX_MAXCHAR; i++)
+        {
+            s_left[i] = 2 * i;
+            s_right[i] = 2 * i + 1;
+        }
+    }
+
+    //function     : six_update_freq
+    //arguments    : int a, int b
+    public static void six_update_freq (int a, int b)
+    {
+        // Adds the sibling frequencies up to the root; when the root reaches the limit, every
+        // frequency is halved.
+        do
+        {
+            s_freq[s_up[a]] = s_freq[a] + s_freq[b];
+            a = s_up[a];
+            if (a != SIX_ROOT)
+                b = s_left[s_up[a]] == a ? s_right[s_up[a]] : s_left[s_up[a]];
+        }
+        while (a != SIX_ROOT);
+        if (s_freq[SIX_ROOT] == SIX_MAXFREQ)
+            for (a = 1; a <= SIX_TWICEMAX; a++)
+                s_freq[a] >>= 1;
+    }
+
+    //function     : six_update_model
+    //arguments    : int code
+    public static void six_update_model (int code)
+    {
+        // Counts the code, then walks up: a node that became more frequent than its parent's
+        // sibling swaps places with it.
+        int a = code + SIX_SUCCMAX;
+        int b, c, ua, uua;
+        s_freq[a]++;
+        if (s_up[a] == SIX_ROOT)
+            return;
+        ua = s_up[a];
+        six_update_freq (a, s_left[ua] == a ? s_right[ua] : s_left[ua]);
+        do
+        {
+            uua = s_up[ua];
+            b = s_left[uua] == ua ? s_right[uua] : s_left[uua];
+            if (s_freq[a] > s_freq[b])
+            {
+                if (s_left[uua] == ua)
+                    s_right[uua] = a;
+                else
+                    s_left[uua] = a;
+                if (s_left[ua] == a)
+                {
+                    s_left[ua] = b;
+                    c = s_right[ua];
+                }
+                else
+                {
+                    s_right[ua] = b;
+                    c = s_left[ua];
+                }
+                s_up[b] = ua;
+                s_up[a] = uua;
+                six_update_freq (b, c);
+                a = b;
+            }
+            a = s_up[a];
+            ua = s_up[a];
+        }
+        while (ua != SIX_ROOT);
+    }
+
+    //function     : six_uncompress
+    //returns      : int
+    public static int six_uncompress ()
+    {
+        // Follows the tree from the root, one input bit per branch, to a leaf.
+        int a = SIX_ROOT;
+        do
+        {
+            a = br () != 0 ? s_right[a] : s_left[a];
+        }
+        while (a <= SIX_MAXCHAR && s_puteof == 0);
+        if (a <= SIX_MAXCHAR)
+            return SIX_TERMINATE;
+        six_update_model (a - SIX_SUCCMAX);
+        return a - SIX_SUCCMAX;
     }
 
     //function     : bw
@@ -395,9 +613,9 @@ namespace Torvavel.Welding.Xplorer.Backup
             Byte *source = (Byte *)Module.malloc ((uint)Source.Length);
             for (int i = 0; i < Source.Length; i++)
                 *((Byte *)(i + (long)source)) = Source[i];
-            // The output buffer is only as large as the input, so LZRW_Compression has to fit its
-            // result into Source.Length bytes.
-            Byte *dest = (Byte *)Module.malloc ((uint)Source.Length);
+            // The output buffer has one byte more than the input: input that doesn't pack smaller
+            // is stored behind the one flag byte.
+            Byte *dest = (Byte *)Module.malloc ((uint)Source.Length + 1);
             ushort length = Module.LZRW_Compression (source, dest, (ushort)Source.Length);
             Module.free ((void *)source);
             if (dest == null)
@@ -440,6 +658,57 @@ namespace Torvavel.Welding.Xplorer.Backup
                 result[i] = *((Byte *)((long)dest + i));
             Module.free ((void *)dest);
             return result;
+        }
+
+        //function     : UnpackSIX
+        //arguments    : Byte[] Source
+        //returns      : Byte[]
+        public static unsafe Byte[] UnpackSIX (Byte[] Source)
+        {
+            // Reads SixPack codes until the end code, or until the input runs out.
+            System.IO.MemoryStream result = new System.IO.MemoryStream ();
+            Byte *source = (Byte *)Module.malloc ((uint)Source.Length + 1);
+            for (int i = 0; i < Source.Length; i++)
+                *((Byte *)(i + (long)source)) = Source[i];
+            Module.s_inbuf = source;
+            Module.s_insize = (uint)Source.Length;
+            Module.s_inpos = 0;
+            Module.s_puteof = 0;
+            Module.s_bit_index_lrb = 0;
+            Module.s_last_returned_byte = 0;
+            Module.six_initialize ();
+            int copyMin = 0;
+            int[] copyMins = new int[6];
+            for (int i = 0; i < 6; i++)
+            {
+                copyMins[i] = copyMin;
+                copyMin += 1 << Module.s_copybits[i];
+            }
+            int code = Module.six_uncompress ();
+            while (code != Module.SIX_TERMINATE)
+            {
+                if (code < 256)
+                {
+                    result.WriteByte ((Byte)code);
+                }
+                else
+                {
+                    // The copy's range and length come from the code; the distance counts back
+                    // from the end of the copy.
+                    int index = (code - Module.SIX_FIRSTCODE) / Module.SIX_CODESPERRANGE;
+                    int length = code - Module.SIX_FIRSTCODE + Module.SIX_MINCOPY - index * Module.SIX_CODESPERRANGE;
+                    int distance = Module.bs ((ushort)Module.s_copybits[index]) + length + copyMins[index];
+                    long from = result.Length - distance;
+                    if (from < 0 || Module.s_puteof != 0)
+                        break;
+                    for (int i = 0; i < length; i++)
+                        result.WriteByte (result.GetBuffer ()[from + i]);
+                }
+                code = Module.six_uncompress ();
+            }
+            Module.free ((void *)source);
+            Module.s_inbuf = (byte *)0;
+            return result.ToArray ();
         }
 
     //function     : Pack

@@ -1,4 +1,6 @@
+using System;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security;
 
 // Token: 0x0200000F RID: 15
@@ -7,21 +9,25 @@ internal partial class Module
 	// Token: 0x06000031 RID: 49
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt", EntryPoint = "malloc")]
 	public static extern unsafe void* @new(uint p0);
 
 	// Token: 0x06000032 RID: 50
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt", EntryPoint = "free")]
 	public static extern unsafe void delete(void* p0);
 
 	// Token: 0x06000036 RID: 54
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* p0);
 
 	// Token: 0x0600001C RID: 28
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern unsafe int FreeLibrary(HINSTANCE__* p0);
 
 	// Token: 0x0600001E RID: 30 RVA: 0x0000326C File Offset: 0x0000146C
@@ -67,4 +73,113 @@ internal partial class Module
 		Module.bo = null;
 		Module.bn = null;
 	}
+
+	// The driver library (cf) and its entry points, one for each FTDIAccess member that calls it;
+	// dc() fills them, and all stay null where no driver can be loaded.
+	internal static unsafe HINSTANCE__* cf;
+	internal static unsafe void* bn, bo, bp, bq, br, bs, bt, bu, bv, bw, bx, bz, ca, cb, cc, cd, ce;
+
+	// Windows loads the driver as ftd2xx.dll through kernel32, other systems as libftd2xx.so
+	// through the dynamic linker.
+	private static readonly bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+
+	[DllImport("kernel32", EntryPoint = "GetProcAddress")]
+	private static extern unsafe void* GetProcAddress(HINSTANCE__* module, string name);
+
+	[DllImport("libdl.so.2")]
+	private static extern unsafe HINSTANCE__* dlopen(string file, int mode);
+
+	[DllImport("libdl.so.2")]
+	private static extern unsafe void* dlsym(HINSTANCE__* module, string name);
+
+	private static unsafe void* Entry(string name)
+	{
+		return unix ? dlsym(Module.cf, name) : GetProcAddress(Module.cf, name);
+	}
+
+	/// <summary>
+	/// Loads the D2XX driver once. Without it every entry stays null, so AreFunctionsLoaded
+	/// reports 0 and FTDIAccess finds no device.
+	/// </summary>
+	public static unsafe void dc()
+	{
+		try
+		{
+			if (unix)
+			{
+				Module.cf = dlopen("libftd2xx.so", 2);
+			}
+			else
+			{
+				fixed (byte* name = System.Text.Encoding.ASCII.GetBytes("ftd2xx.dll\0"))
+				{
+					Module.cf = Module.LoadLibraryA((sbyte*)name);
+				}
+			}
+			if (Module.cf == null)
+			{
+				return;
+			}
+			Module.bn = Module.bo = Module.bp = Entry("FT_ListDevices"); // DeviceCount, GetDeviceName, GetDeviceSerialNumber
+			Module.bq = Entry("FT_Open");
+			Module.br = Entry("FT_Close");
+			Module.bs = Module.bu = Module.ce = Entry("FT_GetQueueStatus"); // both Reads, SetEventNotification
+			Module.bt = Module.bv = Entry("FT_Read"); // both Reads
+			Module.bw = Entry("FT_Write");
+			Module.bx = Entry("FT_SetBaudRate");
+			Module.bz = Entry("FT_SetDataCharacteristics");
+			Module.ca = Entry("FT_SetTimeouts");
+			Module.cb = Entry("FT_SetFlowControl");
+			Module.cc = Entry("FT_Purge");
+			Module.cd = Entry("FT_ResetDevice");
+		}
+		catch (Exception)
+		{
+			// No loader on this system: the driver counts as missing.
+			Module.cf = null;
+		}
+	}
+
+	// The D2XX calls, reached by P/Invoke as "ftd2xx" (ftd2xx.dll, libftd2xx.so).
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_ListDevices(void* arg1, void* arg2, uint flags);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_Open(int device, void** handle);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_Close(void* handle);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_Read(void* handle, byte* buffer, uint count, uint* got);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_Write(void* handle, byte* buffer, uint count, uint* written);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_GetQueueStatus(void* handle, uint* queued);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_Purge(void* handle, uint mask);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_ResetDevice(void* handle);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_SetBaudRate(void* handle, uint baud);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_SetDataCharacteristics(void* handle, byte wordLength, byte stopBits, byte parity);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_SetFlowControl(void* handle, ushort flow, byte xon, byte xoff);
+
+	[DllImport("ftd2xx")]
+	internal static extern unsafe uint FT_SetTimeouts(void* handle, uint readTimeout, uint writeTimeout);
+}
+
+/// <summary>A loaded library's handle; only its address is used.</summary>
+internal struct HINSTANCE__
+{
+	public int unused;
 }

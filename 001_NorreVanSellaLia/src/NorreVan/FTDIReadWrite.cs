@@ -63,7 +63,7 @@ namespace NorreVan
             // Reset and notification registration happen on this thread before readIsRunning is
             // set, so the constructor returns only once reception is armed.
             ftdiDevice.ResetDevice();
-            ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, readEvent);
+            ftdiDevice.SetEventNotification(FTEventMask.RxChar, readEvent);
             readIsRunning = true;
             while (this.threadsShouldClose != true)
             {
@@ -198,10 +198,10 @@ namespace NorreVan
         protected virtual void InitDevice()
         {
             ftdiDevice.ResetDevice();
-            ftdiDevice.SetBaudRate(FTBaudRates.FT_Baud_57600);
-            ftdiDevice.SetDataCharacteristics(FTWordLength.FT_WordLength_8, FTStopBits.FT_StopBits_1, FTPartity.FT_Parity_None);
+            ftdiDevice.SetBaudRate(FTBaudRates.Baud57600);
+            ftdiDevice.SetDataCharacteristics(FTWordLength.Bits8, FTStopBits.StopBit1, FTPartity.None);
             ftdiDevice.SetTimeouts(100, 100);
-            ftdiDevice.SetFlowControl(FTFlowControl.FT_FlowControl_RTS_CTS);
+            ftdiDevice.SetFlowControl(FTFlowControl.Cts);
         }
         #endregion
 
@@ -233,11 +233,11 @@ namespace NorreVan
                     if (!ReadBytes(out TempDatas, TimeOut))
                     {
                         ftdiDevice.ResetDevice();
-                        ftdiDevice.SetFlowControl(FTFlowControl.FT_FlowControl_DTR_DSR);
-                        ftdiDevice.SetFlowControl(FTFlowControl.FT_FlowControl_RTS_CTS);
+                        ftdiDevice.SetFlowControl(FTFlowControl.Dsr);
+                        ftdiDevice.SetFlowControl(FTFlowControl.Cts);
                         // Re-registered after ResetDevice and before the resend so the reply to
                         // the resent frame reaches readEvent.
-                        ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, readEvent);
+                        ftdiDevice.SetEventNotification(FTEventMask.RxChar, readEvent);
                         Thread.Sleep(50);
                         ftdiDevice.Write(writeBuffer, count);
                     }
@@ -276,11 +276,11 @@ namespace NorreVan
                 {
                     if (!ReadBytes(out TempDatas, TimeOut))
                     {
-                        ftdiDevice.Purge(FTPurge.PURGE_RX);
-                        ftdiDevice.Purge(FTPurge.PURGE_TX);
-                        ftdiDevice.SetFlowControl(FTFlowControl.FT_FlowControl_DTR_DSR);
-                        ftdiDevice.SetFlowControl(FTFlowControl.FT_FlowControl_RTS_CTS);
-                        ftdiDevice.SetEventNotification(FTEventMask.EVENT_RXCHAR, readEvent);
+                        ftdiDevice.Purge(FTPurge.Rx);
+                        ftdiDevice.Purge(FTPurge.Tx);
+                        ftdiDevice.SetFlowControl(FTFlowControl.Dsr);
+                        ftdiDevice.SetFlowControl(FTFlowControl.Cts);
+                        ftdiDevice.SetEventNotification(FTEventMask.RxChar, readEvent);
                         ftdiDevice.ResetDevice();
                         ftdiDevice.Write(writeBuffer, count);
                     }
