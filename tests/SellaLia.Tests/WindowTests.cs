@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,9 +11,8 @@ using Xunit;
 namespace SellaLia.Tests
 {
     /// <summary>
-    /// The window's jobs, run under Xvfb against the charger stand-in. The buttons' handlers end
-    /// in a message box that waits for a person, so the tests do the work under them the way the
-    /// handlers do it.
+    /// The window's jobs, run under Xvfb against the charger stand-in. The dialogs and message
+    /// boxes that the window opens are answered as a person would answer them.
     /// </summary>
     public class WindowTests
     {
@@ -23,14 +23,14 @@ namespace SellaLia.Tests
             public string Chosen { get { return Controls.Find("txtChoosenDevice", true)[0].Text; } }
             public bool Enabled(string button) { return Controls.Find(button, true)[0].Enabled; }
 
-            public void Call(string handler, params object[] args)
-            {
-                typeof(frmSellaLia).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, args);
-            }
-
             public string[] Row(int i)
             {
                 return List.Items[i].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text.TrimEnd('\0')).ToArray();
+            }
+
+            public void Click(string button)
+            {
+                ((Button)Controls.Find(button, true)[0]).PerformClick();
             }
         }
 
@@ -41,12 +41,63 @@ namespace SellaLia.Tests
             return program.GetField(field).GetValue(null);
         }
 
+        private static IEnumerable<Control> AllControls(Control c)
+        {
+            foreach (Control child in c.Controls)
+            {
+                yield return child;
+                foreach (Control grandchild in AllControls(child))
+                    yield return grandchild;
+            }
+        }
+
+        /// <summary>
+        /// Runs action while answering each window it opens: a file dialog gets fileName and
+        /// "Open", a folder dialog "OK", a message box is closed. Returns the message boxes seen.
+        /// </summary>
+        private static int Answering(Action action, string fileName = null)
+        {
+            int messageBoxes = 0;
+            List<Form> known = Application.OpenForms.Cast<Form>().ToList();
+            Timer answer = new Timer { Interval = 300 };
+            answer.Tick += delegate
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !known.Contains(f)).ToArray())
+                {
+                    Control[] all = AllControls(dialog).ToArray();
+                    ComboBox name = (ComboBox)all.LastOrDefault(c => c.GetType() == typeof(ComboBox));
+                    Button button = all.OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "OK");
+                    if (dialog.GetType().Name == "MessageBoxForm")
+                    {
+                        messageBoxes++;
+                        dialog.Close();
+                    }
+                    else if (button != null)
+                    {
+                        if (name != null)
+                            name.Text = fileName;
+                        button.PerformClick();
+                    }
+                }
+            };
+            answer.Start();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                answer.Stop();
+            }
+            return messageBoxes;
+        }
+
         private readonly string dir = Chargers.Folder();
         private BootloaderInfo v = Chargers.Info(1001, 2, 2, 1, 0);
 
         public WindowTests()
         {
-            // The settings the program starts with: no firmware file chosen yet.
+            // The settings the program starts with: no firmware file given.
             program.GetField("mySettings").SetValue(null, new sSettings());
             Chargers.Use(dir);
         }
@@ -65,12 +116,35 @@ namespace SellaLia.Tests
         }
 
         [Fact]
+        public void Window_WarnsAboutAnUnreadableCharger_AndListsTheOthers()
+        {
+            Chargers.Add(dir, "a", v);
+            Chargers.Add(dir, "b", Chargers.Info(1002, 3, 3, 0, 1), 2);
+            Window form = null;
+            Assert.Equal(1, Answering(() => form = new Window()));
+            Assert.Single(form.List.Items.Cast<ListViewItem>());
+            Assert.Equal("No device selected!", form.Chosen);
+            form.Dispose();
+        }
+
+        [Fact]
         public void Window_WithoutChargers_SaysSo()
         {
             using (Window form = new Window())
             {
                 Assert.Equal(0, form.List.Items.Count);
                 Assert.Equal("No device connected or missing hardware driver!", form.Chosen);
+            }
+        }
+
+        [Fact]
+        public void Window_StartedWithABcf_IsReadyToUpdate()
+        {
+            Chargers.Add(dir, "a", v);
+            program.GetField("mySettings").SetValue(null, new sSettings { FileName = "update.bcf", FileType = "bcf" });
+            using (Window form = new Window())
+            {
+                Assert.True(form.Enabled("btnUpdateAusführen"));
             }
         }
 
@@ -86,7 +160,7 @@ namespace SellaLia.Tests
                 form.List.Items[1].Selected = true;
                 Assert.Equal("Serialnummer: 1002", form.Chosen);
                 Assert.Equal("ATmega32", ((sCPU)Program("CPU")).Name);
-                Assert.Equal(1, ((NorreVan.sSettings)Program("mySettings")).FTDIdevice);
+                Assert.Equal(1, ((sSettings)Program("mySettings")).FTDIdevice);
             }
         }
 
@@ -96,60 +170,18 @@ namespace SellaLia.Tests
             Chargers.Add(dir, "a", v);
             using (Window form = new Window())
             {
+                MethodInfo tick = typeof(frmSellaLia).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance);
                 string broken = Path.Combine(dir, "b.charger");
                 File.WriteAllBytes(broken, new byte[10]);
-                form.Call("timer1_Tick", form, EventArgs.Empty);
+                tick.Invoke(form, new object[] { form, EventArgs.Empty });
                 Assert.Equal(1, form.List.Items.Count);
                 Assert.Equal("Serialnummer: 1001", form.Chosen);
 
                 File.Delete(broken);
                 Chargers.Add(dir, "b", Chargers.Info(1002, 3, 3, 0, 1));
-                form.Call("timer1_Tick", form, EventArgs.Empty);
+                tick.Invoke(form, new object[] { form, EventArgs.Empty });
                 Assert.Equal(new[] { "1002", "ACSE Charger", "3.0.1" }, form.Row(1));
                 Assert.Equal("No device selected!", form.Chosen);
-            }
-        }
-
-        /// <summary>
-        /// Clicks "Search firmware file" and answers the file dialog with path; returns the types
-        /// of the other windows that opened after it (a message box).
-        /// </summary>
-        private static string[] SearchFirmware(Window form, string path)
-        {
-            System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
-            Timer answer = new Timer { Interval = 300 };
-            answer.Tick += delegate
-            {
-                foreach (Form other in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
-                {
-                    Control[] all = AllControls(other).ToArray();
-                    ComboBox fileName = (ComboBox)all.LastOrDefault(c => c.GetType() == typeof(ComboBox));
-                    Button open = all.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open");
-                    if (fileName != null && open != null)
-                    {
-                        fileName.Text = path;
-                        open.PerformClick();
-                    }
-                    else
-                    {
-                        seen.Add(other.GetType().Name);
-                        other.Close();
-                    }
-                }
-            };
-            answer.Start();
-            ((Button)form.Controls.Find("btnOpen", true)[0]).PerformClick();
-            answer.Stop();
-            return seen.ToArray();
-        }
-
-        private static System.Collections.Generic.IEnumerable<Control> AllControls(Control c)
-        {
-            foreach (Control child in c.Controls)
-            {
-                yield return child;
-                foreach (Control grandchild in AllControls(child))
-                    yield return grandchild;
             }
         }
 
@@ -160,13 +192,12 @@ namespace SellaLia.Tests
             using (Window form = new Window())
             {
                 form.Show();
-                System.IO.File.WriteAllText(Path.Combine(dir, "notes.txt"), "x");
-                string[] seen = SearchFirmware(form, Path.Combine(dir, "notes.txt"));
-                Assert.Contains("MessageBoxForm", seen);
+                File.WriteAllText(Path.Combine(dir, "notes.txt"), "x");
+                Assert.Equal(1, Answering(() => form.Click("btnOpen"), Path.Combine(dir, "notes.txt")));
                 Assert.False(form.Enabled("btnUpdateAusführen"));
 
-                System.IO.File.WriteAllText(Path.Combine(dir, "fw.bcf"), "x");
-                Assert.Empty(SearchFirmware(form, Path.Combine(dir, "fw.bcf")));
+                File.WriteAllText(Path.Combine(dir, "fw.bcf"), "x");
+                Assert.Equal(0, Answering(() => form.Click("btnOpen"), Path.Combine(dir, "fw.bcf")));
                 Assert.True(form.Enabled("btnUpdateAusführen"));
             }
         }
@@ -176,15 +207,12 @@ namespace SellaLia.Tests
         {
             string charger = Chargers.Add(dir, "a", v);
             byte[] firmware = Chargers.Bytes(300, 5);
-            sSettings settings = new sSettings { FileName = Chargers.Bcf(dir, firmware, 300, 0, 0), FileType = "bcf" };
-            sCPU cpu;
-            GetVersions.Get_CPU(v.MicroSignature, out cpu);
+            string bcf = Chargers.Bcf(dir, firmware, 300, 0, 0);
             using (Window form = new Window())
             {
-                FTDICommunication comm = new FTDICommunication(0);
-                ReadWriteFlash.Write(ref comm, ref settings, ref v, ref cpu, form, 0);
-                comm.Dispose();
-                form.Call("ActualiseListView", 0, ((sCentralDirectory)Program("CentralDirectory")).FirmwareVersion);
+                form.Show();
+                Answering(() => form.Click("btnOpen"), bcf);
+                Assert.Equal(1, Answering(() => form.Click("btnUpdateAusführen")));
 
                 Assert.Equal("3.2.1", form.Row(0)[2]);
                 Assert.Equal(3, form.Progress.Maximum);
@@ -202,16 +230,13 @@ namespace SellaLia.Tests
             string charger = Chargers.Add(dir, "a", v);
             using (Window form = new Window())
             {
-                // As btnReadMemory_Click names the file in the chosen folder.
-                BootloaderInfo chosen = ((BootloaderInfo[])Program("V"))[0];
-                MethodInfo name = program.GetMethod("GetFileName", BindingFlags.NonPublic | BindingFlags.Static);
-                sSettings settings = new sSettings { FileName = dir + @"\SerialNr_" + chosen.SerialNumber + "_" + name.Invoke(null, new object[] { 'E', 0 }) };
-                FTDICommunication comm = new FTDICommunication(0);
-                ReadWriteEeprom.Read(ref comm, ref settings, ref chosen);
-                comm.Dispose();
+                form.Show();
+                Assert.Equal(1, Answering(() => form.Click("btnReadMemory")));
             }
-            string file = Path.Combine(dir, "SerialNr_1001_SellaLiaVersion_2_1_0_E.bin");
+            string file = ((sSettings)Program("mySettings")).FileName;
+            Assert.EndsWith("SerialNr_1001_SellaLiaVersion_2_1_0_E.bin", file);
             Assert.Equal(Chargers.Read(charger, Chargers.EepromOffset + 0x10, 0x50), File.ReadAllBytes(file));
+            File.Delete(file);
         }
 
         [Fact]
@@ -219,7 +244,7 @@ namespace SellaLia.Tests
         {
             Window form = new Window();
             form.Show();
-            ((Button)form.Controls.Find("btnClose", true)[0]).PerformClick();
+            form.Click("btnClose");
             Assert.True(form.IsDisposed);
         }
 
