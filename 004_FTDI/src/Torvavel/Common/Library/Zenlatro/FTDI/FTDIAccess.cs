@@ -367,10 +367,6 @@ namespace Torvavel.Common.Library.Zenlatro.FTDI
 
 		public unsafe void Write(byte[] Buffer, uint Offset, uint Count)
 		{
-			if (Offset + Count > Buffer.Length)
-			{
-				throw new ArgumentOutOfRangeException("Count");
-			}
 			uint written = 0;
 			fixed (byte* p = Buffer)
 			{
