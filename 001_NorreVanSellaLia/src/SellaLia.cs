@@ -706,7 +706,7 @@ namespace NorreVan.SellaLia
 
 				for(int i=0; i <= FTDIDeviceList.Length - 1; i++)
 				{
-					System.Console.WriteLine("\n\r{0,2}. {1,-32} {2,10}", i+1, Encoding.UTF8.GetString(V[i].DeviceName), V[i].SerialNumber);
+					System.Console.WriteLine("\n\r{0,2}. {1,-32} {2,10}", i+1, Encoding.UTF8.GetString(V[i].DeviceName).TrimEnd('\0'), V[i].SerialNumber);
 				}
 
 				System.Console.WriteLine("");

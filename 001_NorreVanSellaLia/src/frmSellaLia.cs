@@ -210,7 +210,7 @@ namespace NorreVan.SellaLia
 				if (FTDIdevice!=null) FTDIdevice.Dispose();
 			}
 			// Only readable devices get a row, so there can be fewer rows than FTDIDeviceList
-			// entries.
+			// entries; each row keeps its device's index in Tag.
 			listView1.Items.Clear();
 			int anz=0;
             for (i=0;i<SellaLia.FTDIDeviceList.Length;i++)
@@ -220,7 +220,7 @@ namespace NorreVan.SellaLia
 				if(deviceStatus[i])
 				{
 					liTest.Text = Convert.ToString(SellaLia.V[i].SerialNumber);
-					
+					liTest.Tag = i;
 					liTest.SubItems.Add(unicode.GetString(SellaLia.V[i].DeviceName));
 					// Three version bytes joined with dots, e.g. {2, 1, 0} gives "2.1.0".
 					firmwareversion = SellaLia.V[i].FirmwareVersion[0] + "." + SellaLia.V[i].FirmwareVersion[1] + "." + SellaLia.V[i].FirmwareVersion[2];
@@ -288,8 +288,8 @@ namespace NorreVan.SellaLia
 		}
 
 		/// <summary>
-		/// The row index is used directly as index into FTDIDeviceList and SellaLia.V. MultiSelect
-		/// is off, so the loop runs at most once.
+		/// The row's Tag is its index into FTDIDeviceList and SellaLia.V. MultiSelect is off, so
+		/// the loop runs at most once.
 		/// </summary>
 		private void listView1_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
@@ -297,7 +297,7 @@ namespace NorreVan.SellaLia
 			foreach (ListViewItem Item in SelectedItems)
 			{
 				// here access item
-				selectedFTDIDeviceListDevice = listView1.Items.IndexOf(Item);
+				selectedFTDIDeviceListDevice = (int)Item.Tag;
 				SellaLia.mySettings.FTDIdevice = SellaLia.FTDIDeviceList[selectedFTDIDeviceListDevice].DeviceNr;
 				GetVersions.Get_CPU(SellaLia.V[selectedFTDIDeviceListDevice].MicroSignature, out SellaLia.CPU);
 
@@ -320,7 +320,7 @@ namespace NorreVan.SellaLia
 			foreach (ListViewItem Item in SelectedItems)
 			{
 				// here access item
-				selectedFTDIDeviceListDevice = listView1.Items.IndexOf(Item);
+				selectedFTDIDeviceListDevice = (int)Item.Tag;
 				SellaLia.mySettings.FTDIdevice = SellaLia.FTDIDeviceList[selectedFTDIDeviceListDevice].DeviceNr;
 				GetVersions.Get_CPU(SellaLia.V[selectedFTDIDeviceListDevice].MicroSignature, out SellaLia.CPU);
 				DeviceChoosen=true;
@@ -406,8 +406,8 @@ namespace NorreVan.SellaLia
             }
 		}
 		/// <summary>
-		/// Rebuilds one row per FTDIDeviceList entry, unreadable ones included, and shows
-		/// FirmwareVers in row DevNr instead of the stored version.
+		/// Rebuilds one row per readable FTDIDeviceList entry, as ShowDevices does, and shows
+		/// FirmwareVers in the row of device DevNr instead of the stored version.
 		/// </summary>
 		private void ActualiseListView(int DevNr, string FirmwareVers)
 		{
@@ -415,8 +415,11 @@ namespace NorreVan.SellaLia
 			listView1.Items.Clear();
 			for(int i=0;i<SellaLia.FTDIDeviceList.Length;i++)
 			{
+				if(!deviceStatus[i])
+					continue;
 				ListViewItem liTest = new ListViewItem();
 				liTest.Text = Convert.ToString(SellaLia.V[i].SerialNumber);
+				liTest.Tag = i;
 				liTest.SubItems.Add(unicode.GetString(SellaLia.V[i].DeviceName));
 				string firmwareversion;
 				if(DevNr == i)
@@ -459,10 +462,11 @@ namespace NorreVan.SellaLia
 				{
 					// Folder "C:\dump" and serial 12345 give "C:\dump\SerialNr_12345_" followed by
 					// GetFileName's result. This replaces the firmware file name in the shared
-					// settings, hence UpdateFileSelected is cleared.
+					// settings, hence UpdateFileSelected and UpdateFileAsArgument are cleared.
 					SellaLia.mySettings.FileName=folderBrowserDialog1.SelectedPath+@"\SerialNr_"+SellaLia.V[selectedFTDIDeviceListDevice].SerialNumber.ToString()+"_"+SellaLia.GetFileName('E',selectedFTDIDeviceListDevice);
 
 					UpdateFileSelected=false;
+					UpdateFileAsArgument=false;
 					ReadWriteEeprom.Read(ref FTDIdevice, ref SellaLia.mySettings, ref SellaLia.V[selectedFTDIDeviceListDevice]);
                     // True only when Read returned without throwing, despite the name.
                     readWriteNOKFlag = true;

@@ -627,7 +627,8 @@ namespace Torvavel.Welding.Xplorer.Backup
             for (int i = 0; i < length; i++)
                 result[i] = *((Byte *)((long)dest + i));
             Module.free ((void *)dest);
-            return result;
+            // 65535 bytes that don't pack would need 65536, which the ushort length can't hold.
+            return length == 0 ? null : result;
         }
 
         //function     : UnpackLZRW

@@ -2,8 +2,7 @@
  * Each file "*.charger" in the folder named by FTD2XX_DEVICES is one charger (device 0, 1, ...
  * in name order). The charger answers the bootloader frames E V P L X B D W G, checks each
  * frame's CRC-32, keeps programming mode, and keeps its flash and EEPROM in the .charger file.
- * Its behaviour is set out in shared/charger-protocol.md. Only the driver calls that
- * FTDIAccess makes are here. */
+ * Only the driver calls that FTDIAccess makes are here. */
 #include <dirent.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -14,11 +13,9 @@
 typedef uint32_t FT_STATUS;
 typedef uint32_t DWORD;
 
-enum { FT_OK = 0, FT_INVALID_HANDLE = 1, FT_DEVICE_NOT_FOUND = 2, FT_IO_ERROR = 4, FT_INVALID_PARAMETER = 6 };
+enum { FT_OK = 0, FT_INVALID_HANDLE = 1, FT_DEVICE_NOT_FOUND = 2 };
 #define FT_LIST_NUMBER_ONLY 0x80000000u
-#define FT_LIST_BY_INDEX 0x40000000u
 #define FT_OPEN_BY_SERIAL_NUMBER 1u
-#define FT_OPEN_BY_DESCRIPTION 2u
 #define FT_PURGE_RX 1u
 
 #define MAX_DEVICES 16
@@ -46,9 +43,6 @@ typedef struct {
     unsigned char image[FILE_SIZE];
     int programming;
     unsigned char method, key;
-    DWORD baud, timeout_read, timeout_write;
-    unsigned char word_length, stop_bits, parity;
-    unsigned short flow;
     unsigned char queue[QUEUE_SIZE];
     DWORD queued;
     pthread_mutex_t lock;
@@ -238,13 +232,9 @@ FT_STATUS FT_ListDevices(void *arg1, void *arg2, DWORD flags)
     char paths[MAX_DEVICES][4096];
     int n = list_chargers(paths);
     if (flags & FT_LIST_NUMBER_ONLY) {
-        if (arg1 == NULL)
-            return FT_INVALID_PARAMETER;
         *(DWORD *)arg1 = (DWORD)n;
         return FT_OK;
     }
-    if (!(flags & FT_LIST_BY_INDEX) || arg2 == NULL)
-        return FT_INVALID_PARAMETER;
     DWORD index = (DWORD)(uintptr_t)arg1;
     unsigned char image[FILE_SIZE];
     if (index >= (DWORD)n || !load(paths[index], image))
@@ -252,11 +242,9 @@ FT_STATUS FT_ListDevices(void *arg1, void *arg2, DWORD flags)
     if (flags & FT_OPEN_BY_SERIAL_NUMBER) {
         memcpy(arg2, image + SERIAL_OFF, 16);
         ((char *)arg2)[16] = 0;
-    } else if (flags & FT_OPEN_BY_DESCRIPTION) {
+    } else {
         memcpy(arg2, image + DESC_OFF, 64);
         ((char *)arg2)[63] = 0;
-    } else {
-        return FT_INVALID_PARAMETER;
     }
     return FT_OK;
 }
@@ -265,8 +253,6 @@ FT_STATUS FT_Open(int device, void **handle)
 {
     char paths[MAX_DEVICES][4096];
     int n = list_chargers(paths);
-    if (handle == NULL)
-        return FT_INVALID_PARAMETER;
     if (device < 0 || device >= n)
         return FT_DEVICE_NOT_FOUND;
     charger *c = calloc(1, sizeof(charger));
@@ -300,8 +286,7 @@ FT_STATUS FT_Write(void *h, void *buffer, DWORD count, DWORD *written)
     pthread_mutex_lock(&c->lock);
     command(c, (const unsigned char *)buffer, count);
     pthread_mutex_unlock(&c->lock);
-    if (written != NULL)
-        *written = count;
+    *written = count;
     return FT_OK;
 }
 
@@ -349,47 +334,23 @@ FT_STATUS FT_ResetDevice(void *h)
     return FT_Purge(h, FT_PURGE_RX);
 }
 
+/* The line settings: nothing here depends on them. */
 FT_STATUS FT_SetBaudRate(void *h, DWORD baud)
 {
-    charger *c = valid(h);
-    if (c == NULL)
-        return FT_INVALID_HANDLE;
-    if (baud == 0)
-        return FT_INVALID_PARAMETER;
-    c->baud = baud;
-    return FT_OK;
+    return valid(h) ? FT_OK : FT_INVALID_HANDLE;
 }
 
 FT_STATUS FT_SetDataCharacteristics(void *h, unsigned char word_length, unsigned char stop_bits, unsigned char parity)
 {
-    charger *c = valid(h);
-    if (c == NULL)
-        return FT_INVALID_HANDLE;
-    if ((word_length != 7 && word_length != 8) || stop_bits > 2 || parity > 4)
-        return FT_INVALID_PARAMETER;
-    c->word_length = word_length;
-    c->stop_bits = stop_bits;
-    c->parity = parity;
-    return FT_OK;
+    return valid(h) ? FT_OK : FT_INVALID_HANDLE;
 }
 
 FT_STATUS FT_SetFlowControl(void *h, unsigned short flow, unsigned char xon, unsigned char xoff)
 {
-    charger *c = valid(h);
-    if (c == NULL)
-        return FT_INVALID_HANDLE;
-    (void)xon;
-    (void)xoff;
-    c->flow = flow;
-    return FT_OK;
+    return valid(h) ? FT_OK : FT_INVALID_HANDLE;
 }
 
 FT_STATUS FT_SetTimeouts(void *h, DWORD read_timeout, DWORD write_timeout)
 {
-    charger *c = valid(h);
-    if (c == NULL)
-        return FT_INVALID_HANDLE;
-    c->timeout_read = read_timeout;
-    c->timeout_write = write_timeout;
-    return FT_OK;
+    return valid(h) ? FT_OK : FT_INVALID_HANDLE;
 }

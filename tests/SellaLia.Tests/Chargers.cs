@@ -13,8 +13,8 @@ using Xunit;
 namespace SellaLia.Tests
 {
     /// <summary>
-    /// Writes .charger files for the driver stand-in (layout in shared/charger-protocol.md), reads
-    /// back what a charger holds, and runs SellaLia.exe against a folder of them.
+    /// Writes .charger files for the driver stand-in, reads back what a charger holds, and runs
+    /// SellaLia.exe against a folder of them.
     /// </summary>
     internal static class Chargers
     {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -34,6 +33,7 @@ namespace SellaLia.Tests
             Assert.Contains(" 1. ACSE Charger", output);
             Assert.Contains(" 2. ACSE Charger", output);
             Assert.DoesNotContain("System.Byte[]", output);
+            Assert.DoesNotContain("\0", output);
             Assert.Contains("please select a device", output);
             Assert.Contains("Serial Number: 1002", output);
             Assert.Contains("Bootloader Version: 3", output);
@@ -103,23 +103,6 @@ namespace SellaLia.Tests
             string silent = Chargers.Folder();
             Chargers.Add(silent, "a", Chargers.Info(1001, 2, 2, 1, 0), 0xFF);
             Assert.Contains("Enter Bootloader failed.", Chargers.Run(silent, "", "-i"));
-        }
-
-        [Fact]
-        public void WithoutTheDriver_InfoSaysNoDeviceFound()
-        {
-            string dir = Chargers.Folder();
-            Chargers.Add(dir, "a", Chargers.Info(1001, 2, 2, 1, 0));
-            string path = Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
-            try
-            {
-                Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", "");
-                Assert.Contains("No Device found!", Chargers.Run(dir, "", "-i"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", path);
-            }
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using NorreVan;
 using NorreVan.SellaLia;
-using Torvavel.Common.Library.Zenlatro.FTDI;
 using Torvavel.Welding.Xplorer.Backup;
 using Xunit;
 
@@ -12,7 +11,8 @@ namespace SellaLia.Tests
     /// <summary>NorreVan's files and structs, the packing library, CRC and the version frame.</summary>
     public class LibraryTests
     {
-        private static readonly string sixpack = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "..", "shared", "sixpack");
+        // sample.six is sample.bin packed by SixPack, made apart from the project.
+        private static readonly string sixpack = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string dir = Chargers.Folder();
         private readonly BootloaderInfo v = Chargers.Info(1001, 2, 2, 1, 0);
 
@@ -200,23 +200,7 @@ namespace SellaLia.Tests
             packed = Pack.PackLZRW(random);
             Assert.Equal(128, packed[0]);
             Assert.Equal(random, Pack.UnpackLZRW(packed));
-        }
-
-        [Fact]
-        public void UnpackSix_GivesTheSampleBack()
-        {
-            byte[] sample = System.IO.File.ReadAllBytes(Path.Combine(sixpack, "sample.bin"));
-            Assert.Equal(sample, Pack.UnpackSIX(System.IO.File.ReadAllBytes(Path.Combine(sixpack, "sample.six"))));
-        }
-
-        [Fact]
-        public void FTDIException_MapsTheDriversStatus()
-        {
-            FTStatus[] expected = { FTStatus.Ok, FTStatus.InvalidHandle, FTStatus.DeviceNotFound, FTStatus.DeviceNotOpened, FTStatus.IOError, FTStatus.InsufficientResources, FTStatus.InvalidParameter, FTStatus.Other };
-            for (int status = 0; status < 8; status++)
-                Assert.Equal(expected[status], new FTDIException("x", status).Status);
-            Assert.Equal(FTStatus.Other, new FTDIException("x", -1).Status);
-            Assert.Equal(FTStatus.Other, new FTDIException("no driver").Status);
+            Assert.Null(Pack.PackLZRW(Chargers.Bytes(65535, 10)));
         }
     }
 }

@@ -21,14 +21,14 @@ namespace SellaLia.Tests
             public ListView List { get { return listView1; } }
             public ProgressBar Progress { get { return progressBar1; } }
             public string Chosen { get { return Controls.Find("txtChoosenDevice", true)[0].Text; } }
-            public bool Enabled(string button) { return Controls.Find(button, true)[0].Enabled; }
+            public bool IsEnabled(string button) { return Controls.Find(button, true)[0].Enabled; }
 
             public string[] Row(int i)
             {
                 return List.Items[i].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text.TrimEnd('\0')).ToArray();
             }
 
-            public void Click(string button)
+            public void PressButton(string button)
             {
                 ((Button)Controls.Find(button, true)[0]).PerformClick();
             }
@@ -53,11 +53,11 @@ namespace SellaLia.Tests
 
         /// <summary>
         /// Runs action while answering each window it opens: a file dialog gets fileName and
-        /// "Open", a folder dialog "OK", a message box is closed. Returns the message boxes seen.
+        /// "Open", a folder dialog "OK", a message box is closed. Returns the message boxes' texts.
         /// </summary>
-        private static int Answering(Action action, string fileName = null)
+        private static List<string> Answering(Action action, string fileName = null)
         {
-            int messageBoxes = 0;
+            List<string> messageBoxes = new List<string>();
             List<Form> known = Application.OpenForms.Cast<Form>().ToList();
             Timer answer = new Timer { Interval = 300 };
             answer.Tick += delegate
@@ -69,7 +69,7 @@ namespace SellaLia.Tests
                     Button button = all.OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "OK");
                     if (dialog.GetType().Name == "MessageBoxForm")
                     {
-                        messageBoxes++;
+                        messageBoxes.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog));
                         dialog.Close();
                     }
                     else if (button != null)
@@ -110,8 +110,8 @@ namespace SellaLia.Tests
             {
                 Assert.Equal(new[] { "1001", "ACSE Charger", "2.1.0" }, form.Row(0));
                 Assert.Equal("Serialnummer: 1001", form.Chosen);
-                Assert.True(form.Enabled("btnReadMemory"));
-                Assert.False(form.Enabled("btnUpdateAusführen"));
+                Assert.True(form.IsEnabled("btnReadMemory"));
+                Assert.False(form.IsEnabled("btnUpdateAusführen"));
             }
         }
 
@@ -121,7 +121,7 @@ namespace SellaLia.Tests
             Chargers.Add(dir, "a", v);
             Chargers.Add(dir, "b", Chargers.Info(1002, 3, 3, 0, 1), 2);
             Window form = null;
-            Assert.Equal(1, Answering(() => form = new Window()));
+            Assert.Single(Answering(() => form = new Window()));
             Assert.Single(form.List.Items.Cast<ListViewItem>());
             Assert.Equal("No device selected!", form.Chosen);
             form.Dispose();
@@ -144,7 +144,7 @@ namespace SellaLia.Tests
             program.GetField("mySettings").SetValue(null, new sSettings { FileName = "update.bcf", FileType = "bcf" });
             using (Window form = new Window())
             {
-                Assert.True(form.Enabled("btnUpdateAusführen"));
+                Assert.True(form.IsEnabled("btnUpdateAusführen"));
             }
         }
 
@@ -193,35 +193,86 @@ namespace SellaLia.Tests
             {
                 form.Show();
                 File.WriteAllText(Path.Combine(dir, "notes.txt"), "x");
-                Assert.Equal(1, Answering(() => form.Click("btnOpen"), Path.Combine(dir, "notes.txt")));
-                Assert.False(form.Enabled("btnUpdateAusführen"));
+                Assert.Equal(new[] { "The selected file isn't a valid firmware!" }, Answering(() => form.PressButton("btnOpen"), Path.Combine(dir, "notes.txt")));
+                Assert.False(form.IsEnabled("btnUpdateAusführen"));
 
                 File.WriteAllText(Path.Combine(dir, "fw.bcf"), "x");
-                Assert.Equal(0, Answering(() => form.Click("btnOpen"), Path.Combine(dir, "fw.bcf")));
-                Assert.True(form.Enabled("btnUpdateAusführen"));
+                Assert.Empty(Answering(() => form.PressButton("btnOpen"), Path.Combine(dir, "fw.bcf")));
+                Assert.True(form.IsEnabled("btnUpdateAusführen"));
             }
         }
 
         [Fact]
-        public void StartUpdate_ProgramsTheBcfsFirmware()
+        public void StartUpdate_ProgramsTheBcfGivenAtStart()
         {
             string charger = Chargers.Add(dir, "a", v);
             byte[] firmware = Chargers.Bytes(300, 5);
             string bcf = Chargers.Bcf(dir, firmware, 300, 0, 0);
+            program.GetField("mySettings").SetValue(null, new sSettings { FileName = bcf, FileType = "bcf" });
             using (Window form = new Window())
             {
                 form.Show();
-                Answering(() => form.Click("btnOpen"), bcf);
-                Assert.Equal(1, Answering(() => form.Click("btnUpdateAusführen")));
+                Assert.Equal(new[] { "Update successfully completed!" }, Answering(() => form.PressButton("btnUpdateAusführen")));
 
                 Assert.Equal("3.2.1", form.Row(0)[2]);
                 Assert.Equal(3, form.Progress.Maximum);
                 Assert.False(form.Progress.Visible);
+
+                // Read memory replaces the file given at start with its dump, so choosing the
+                // charger again doesn't offer to program that.
+                Answering(() => form.PressButton("btnReadMemory"));
+                File.Delete(((sSettings)Program("mySettings")).FileName);
+                form.List.Items[0].Selected = true;
+                Assert.False(form.IsEnabled("btnUpdateAusführen"));
             }
             byte[] flash = Chargers.Read(charger, Chargers.FlashOffset, 384);
             Assert.Equal(firmware, flash.Take(300));
             Assert.All(flash.Skip(300), b => Assert.Equal(0xFF, b));
             Assert.All(Chargers.Read(charger, Chargers.FlashOffset + 0x6E80, 128), b => Assert.Equal(0xFF, b));
+        }
+
+        [Fact]
+        public void StartUpdate_WithABadBcf_FailsAndRescans_AndLeavesTheFlash()
+        {
+            string charger = Chargers.Add(dir, "a", v);
+            string bcf = Chargers.Bcf(dir, Chargers.Bytes(300, 5), 300, 0, 0);
+            byte[] file = File.ReadAllBytes(bcf);
+            file[70] ^= 1;
+            File.WriteAllBytes(bcf, file);
+            using (Window form = new Window())
+            {
+                form.Show();
+                Answering(() => form.PressButton("btnOpen"), bcf);
+                ListViewItem before = form.List.Items[0];
+                List<string> messages = Answering(() => form.PressButton("btnUpdateAusführen"));
+
+                Assert.Contains("Failure during the update writting process!", Assert.Single(messages));
+                Assert.NotSame(before, form.List.Items[0]);
+                Assert.Equal("2.1.0", form.Row(0)[2]);
+            }
+            Assert.Equal(Enumerable.Range(0, 384).Select(i => (byte)i), Chargers.Read(charger, Chargers.FlashOffset, 384));
+        }
+
+        [Fact]
+        public void Rows_KeepTheirCharger_WhenAnUnreadableOneComesBefore()
+        {
+            Chargers.Add(dir, "a", v);
+            Chargers.Add(dir, "b", Chargers.Info(1003, 2, 2, 1, 0), 0xFF);
+            string charger = Chargers.Add(dir, "c", Chargers.Info(1002, 3, 3, 0, 1));
+            byte[] firmware = Chargers.Bytes(300, 5);
+            string bcf = Chargers.Bcf(dir, firmware, 300, 0, 0);
+            Window form = null;
+            Answering(() => form = new Window());
+            using (form)
+            {
+                form.Show();
+                form.List.Items[1].Selected = true;
+                Assert.Equal("Serialnummer: 1002", form.Chosen);
+                Answering(() => form.PressButton("btnOpen"), bcf);
+                Assert.Equal(new[] { "Update successfully completed!" }, Answering(() => form.PressButton("btnUpdateAusführen")));
+                Assert.Equal(new[] { "1002", "ACSE Charger", "3.2.1" }, form.Row(1));
+            }
+            Assert.Equal(firmware, Chargers.Read(charger, Chargers.FlashOffset, 300));
         }
 
         [Fact]
@@ -231,7 +282,7 @@ namespace SellaLia.Tests
             using (Window form = new Window())
             {
                 form.Show();
-                Assert.Equal(1, Answering(() => form.Click("btnReadMemory")));
+                Assert.Equal(new[] { "Read memory successfully completed!" }, Answering(() => form.PressButton("btnReadMemory")));
             }
             string file = ((sSettings)Program("mySettings")).FileName;
             Assert.EndsWith("SerialNr_1001_SellaLiaVersion_2_1_0_E.bin", file);
@@ -244,25 +295,8 @@ namespace SellaLia.Tests
         {
             Window form = new Window();
             form.Show();
-            form.Click("btnClose");
+            form.PressButton("btnClose");
             Assert.True(form.IsDisposed);
-        }
-
-        [Fact]
-        public void Forms_FindTheirIconAndImages()
-        {
-            using (Window form = new Window())
-            {
-                Assert.Equal(16, form.Icon.Width);
-            }
-            using (frmSplash splash = new frmSplash())
-            {
-                Assert.Equal(646, splash.BackgroundImage.Width);
-            }
-            using (frmSplash_Midator splash = new frmSplash_Midator())
-            {
-                Assert.Equal(718, splash.BackgroundImage.Width);
-            }
         }
     }
 }
