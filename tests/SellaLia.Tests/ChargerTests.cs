@@ -195,6 +195,13 @@ namespace SellaLia.Tests
             Assert.Equal(new byte[] { (byte)'e', 0 }, reply.Take(2));
             Assert.Equal(2, device.Read().Length);
             Assert.Empty(device.Read());
+            // Each reply signals, however soon after the one before was read.
+            for (int i = 0; i < 20; i++)
+            {
+                device.Write(frame);
+                Assert.True(received.WaitOne(1000));
+                Assert.Equal(6, device.Read().Length);
+            }
 
             device.Write(frame, 5);
             Assert.True(received.WaitOne(1000));

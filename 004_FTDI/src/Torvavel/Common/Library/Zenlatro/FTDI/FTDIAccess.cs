@@ -350,9 +350,15 @@ namespace Torvavel.Common.Library.Zenlatro.FTDI
 			uint got = 0;
 			if (Count > 0)
 			{
-				fixed (byte* p = Buffer)
+				lock (this)
 				{
-					FTDIAccess.Check(Module.FT_Read(this.Handle, p, Count, &got), "FT_Read");
+					fixed (byte* p = Buffer)
+					{
+						FTDIAccess.Check(Module.FT_Read(this.Handle, p, Count, &got), "FT_Read");
+					}
+					// Bytes read no longer count as seen, so the next ones signal even when the
+					// watcher missed the queue running empty.
+					this.notifiedCount -= Math.Min(got, this.notifiedCount);
 				}
 			}
 			return got;
