@@ -338,7 +338,7 @@ namespace NorreVan.SellaLia
                 // A full reply is the echo, count data bytes and four CRC bytes: count + 5 bytes,
                 // e.g. 21 for count 16. Six bytes is the smallest frame accepted: echo, one byte,
                 // CRC.
-                if (RecCmd[0] != Cmd[0] || RecCmd.Length < 0x06 || RecCmd.Length > (count + 0x05))
+                if (RecCmd.Length < 0x06 || RecCmd[0] != Cmd[0] || RecCmd.Length > (count + 0x05))
                     return 0xFFFD;
 
                 uint CheckSum;

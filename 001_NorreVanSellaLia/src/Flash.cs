@@ -374,8 +374,7 @@ namespace NorreVan.SellaLia
 					//write B command
 					FtdiComm.Write("B", out Receivedata, address, length, dataBlock);
 
-					// For file types other than hex and bin nothing is done on refusal, and the
-					// same block is sent again on the next pass.
+					// For file types other than hex and bin a refused block ends the write.
 					if (Receivedata[1] != 0)
 					{
 						// No Programming Mode
@@ -417,6 +416,10 @@ namespace NorreVan.SellaLia
 							{
 								throw new System.Exception("Error in write flash method.");
 							}
+						}
+						else
+						{
+							throw new System.Exception("Error in write flash method");
 						}
 					}
 					else

@@ -111,6 +111,7 @@ namespace NorreVan.SellaLia
                 Flash.ClearPage(FtdiComm, Settings, V, CPU, ((uint)(Settings.StartAddress + data.Length) - CPU.FlashBlockSize));
                 temp[0] = Settings.EncryptionMethod;
                 temp[1] = Settings.EncryptionKey;
+                FtdiComm.FTDICommand("P", out SerialData, temp);
                 Flash.Write(FtdiComm, ref data, Settings, V, CPU);
                 FtdiComm.FTDICommand("L", out SerialData);
                 FtdiComm.FTDICommand("X", out SerialData);

@@ -315,7 +315,7 @@ namespace NorreVan.SellaLia
 					}
 					finally
 					{
-						if(counter > 0)
+						if(FtdiComm != null)
 							FtdiComm.Dispose();
 					}
 				}
@@ -449,7 +449,7 @@ namespace NorreVan.SellaLia
 																// Text such as "0x1000" throws and is reported by
 																// the catch below.
 																mySettings.StartAddress = System.UInt32.Parse(args[i+3], null);
-																Action = "-wf";
+																Action = args[i];
 																// Skips the file, "-a" and the address. The loop
 																// adds one more.
 																i += 3;

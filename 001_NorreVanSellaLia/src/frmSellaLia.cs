@@ -251,7 +251,7 @@ namespace NorreVan.SellaLia
 			}
 			// The single device is selected only if it was readable; its device number goes to the
 			// settings and the CPU is derived from its micro signature.
-			if (AnzDev == 1)
+			if (AnzDev == 1 && anz == 1)
 			{
 				// Nur ein VAS angesteckt
                 for (int DeviceNr = 0; DeviceNr < deviceStatus.Length; DeviceNr++)
@@ -462,8 +462,10 @@ namespace NorreVan.SellaLia
 				{
 					// Folder "C:\dump" and serial 12345 give "C:\dump\SerialNr_12345_" followed by
 					// GetFileName's result. This replaces the firmware file name in the shared
-					// settings, hence UpdateFileSelected and UpdateFileAsArgument are cleared.
+					// settings, hence the type becomes the dump's and UpdateFileSelected and
+					// UpdateFileAsArgument are cleared.
 					SellaLia.mySettings.FileName=folderBrowserDialog1.SelectedPath+@"\SerialNr_"+SellaLia.V[selectedFTDIDeviceListDevice].SerialNumber.ToString()+"_"+SellaLia.GetFileName('E',selectedFTDIDeviceListDevice);
+					SellaLia.mySettings.FileType="bin";
 
 					UpdateFileSelected=false;
 					UpdateFileAsArgument=false;
@@ -514,7 +516,7 @@ namespace NorreVan.SellaLia
 				{
 					ShowDevices();
 
-					if(anz==1)
+					if(anz==1 && listView1.Items.Count==1)
 					{
 						DeviceChoosen=true;
 						// Only a .bcf already in the settings enables the update for the newly

@@ -107,11 +107,12 @@ namespace NorreVan
         /// </summary>
         public static void IntelHex(string FileName, out byte[] b, ref uint StartAddress)
         {
-            // Reads type 00 data records until a type 01 end record. b stays null unless the end
-            // record was reached with no failed line. Example: 16 bytes at 0x0000 and then a
-            // record at 0x0020 give 16 data bytes, 16 bytes of 0xFF, then the second record's
-            // data.
+            // Reads type 00 data records until a type 01 end record. A failed line throws with its
+            // reason, and b stays null unless the end record was reached. Example: 16 bytes at
+            // 0x0000 and then a record at 0x0020 give 16 data bytes, 16 bytes of 0xFF, then the
+            // second record's data.
             bool failed = false;
+            string error = null;
             bool EndOfFile = false;
             bool FirstLine = true;
 
@@ -132,123 +133,131 @@ namespace NorreVan
             System.IO.FileStream fs = new System.IO.FileStream(FileName, FileMode.Open, FileAccess.Read);
             System.IO.StreamReader sr = new System.IO.StreamReader(fs);
 
-            HexLine.Line = 1;                              // the first line has the number "1"
-            HexLine.String = sr.ReadLine();
-
-            while (HexLine.String != null && !EndOfFile && !failed)
+            try
             {
-                HexLine.String = HexLine.String.ToUpper();            // make sure that everything is in capital-letter-format
-                // An empty line throws IndexOutOfRangeException here.
-                if (HexLine.String[0] != ':')                              // invalid intelhex line
+                HexLine.Line = 1;                              // the first line has the number "1"
+                HexLine.String = sr.ReadLine();
+
+                while (HexLine.String != null && !EndOfFile && !failed)
                 {
-                    String.Concat("invalid initial character in line ", HexLine.Line.ToString(), " of ", FileName);
-                    failed = true;
-                }
-                else
-                {
-                    // After the colon, the count starts at index 1, the address at 3, the type at
-                    // 7 and the data at 9. A line shorter than this makes Substring throw.
-                    HexParser.HexParse(out HexLine.NumberOfDataBytes, HexLine.String.Substring(1, 2));
-                    HexParser.HexParse(out HexLine.StartAddress, HexLine.String.Substring(3, 4));
-                    HexParser.HexParse(out HexLine.RecordType, HexLine.String.Substring(7, 2));
-
-                    // The checksum position depends on the count. With 16 data bytes it starts at
-                    // index 41.
-                    HexParser.HexParse(out HexLine.Checksum, HexLine.String.Substring((9 + HexLine.NumberOfDataBytes * 2), 2));
-
-                    if (HexLine.RecordType == 0x00)
+                    HexLine.String = HexLine.String.ToUpper();            // make sure that everything is in capital-letter-format
+                    // An empty line throws IndexOutOfRangeException here.
+                    if (HexLine.String[0] != ':')                              // invalid intelhex line
                     {
-                        // Data records with a zero count are skipped entirely, including the
-                        // checksum test.
-                        if (HexLine.NumberOfDataBytes > 0)  // do we have some data?
-                        {
-                            HexParser.HexParse(out HexLine.DataBytes, HexLine.String.Substring(9, (HexLine.NumberOfDataBytes) * 2));
-
-                            // chcksum calculation
-                            CalculatedChecksum = 0;
-                            // The checksum is the two's complement of the byte sum of the count,
-                            // both address bytes, the type and the data, wrapping modulo 256.
-                            // Example: count 02, address 0000, type 00, data 01 02 sums to 0x05,
-                            // so the checksum is 0xFB.
-                            CalculatedChecksum += HexLine.NumberOfDataBytes;
-                            CalculatedChecksum += (byte)(HexLine.StartAddress >> 8);
-                            CalculatedChecksum += (byte)(HexLine.StartAddress);
-                            CalculatedChecksum += HexLine.RecordType;
-
-                            for (int k = 0; k < HexLine.NumberOfDataBytes; k++)
-                            {
-                                CalculatedChecksum += HexLine.DataBytes[k];
-                            }
-
-                            CalculatedChecksum = (byte)~CalculatedChecksum;
-                            CalculatedChecksum += 1;
-
-                            if (CalculatedChecksum != HexLine.Checksum) // checksum performed with inverted 2's complement
-                            {
-                                throw new System.Exception("Checksum Error in line " + HexLine.Line.ToString() + " of " + FileName);
-                            }
-
-                            // Only even byte counts are accepted.
-                            if (HexLine.NumberOfDataBytes % 2 != 0) // odd number of databytes is not valid?!
-                            {
-                                throw new System.Exception("odd number of Databytes in line " + HexLine.Line.ToString() + " of " + FileName);
-                            }
-                        
-                            // The first data record fixes the returned start address. All later
-                            // data is placed relative to it.
-                            if (FirstLine)
-                            {
-                                StartAddress              = HexLine.StartAddress;
-                                CalculatedStartAddress    = HexLine.StartAddress;
-                                FirstLine = false;
-                            }
-
-                            // Only forward gaps are filled. A record at or below the expected
-                            // address is appended straight after the previous data.
-                            if (HexLine.StartAddress > CalculatedStartAddress)  // add 0xff to next start address
-                            {
-
-                                byte[] temp = new byte[HexLine.StartAddress - CalculatedStartAddress];
-                                for (int i = 0; i < temp.Length; i++)
-                                {
-                                    temp[i] = 0xff;
-                                }
-                                ByteList.AddRange(temp);
-                            }
-
-                            ByteList.AddRange(HexLine.DataBytes);           // add databytes to ByteList
-
-                            CalculatedStartAddress += HexLine.NumberOfDataBytes;
-                        }
-                    }
-                    else if (HexLine.RecordType == 0x01)
-                    {
-                        EndOfFile = true;
-                    }
-                    else if (HexLine.RecordType == 0x02 || HexLine.RecordType == 0x04)
-                    {
-                        // Extended segment and linear address records end the read without data,
-                        // so only 16-bit addresses are handled.
-                        String.Concat("unsupported Record Type in line ", HexLine.Line.ToString(), " of ", FileName, "(0x", HexLine.RecordType.ToString("X2"), ")");
+                        error = String.Concat("invalid initial character in line ", HexLine.Line.ToString(), " of ", FileName);
                         failed = true;
                     }
                     else
                     {
-                        String.Concat("unknown Record Type in line ", HexLine.Line.ToString(), " of ", FileName, "(0x", HexLine.RecordType.ToString("X2"), ")");
-                        failed = true;
-                    }
-                }
+                        // After the colon, the count starts at index 1, the address at 3, the type at
+                        // 7 and the data at 9. A line shorter than this makes Substring throw.
+                        HexParser.HexParse(out HexLine.NumberOfDataBytes, HexLine.String.Substring(1, 2));
+                        HexParser.HexParse(out HexLine.StartAddress, HexLine.String.Substring(3, 4));
+                        HexParser.HexParse(out HexLine.RecordType, HexLine.String.Substring(7, 2));
 
-                HexLine.String = sr.ReadLine(); // read next string
-                HexLine.Line++;                 // increase line counter         
-            }
-            if (EndOfFile && !failed)           // no line at all or no endoffile
-            {
-                b = (byte[])ByteList.ToArray(typeof(byte));
-            }
+                        // The checksum position depends on the count. With 16 data bytes it starts at
+                        // index 41.
+                        HexParser.HexParse(out HexLine.Checksum, HexLine.String.Substring((9 + HexLine.NumberOfDataBytes * 2), 2));
+
+                        if (HexLine.RecordType == 0x00)
+                        {
+                            // Data records with a zero count are skipped entirely, including the
+                            // checksum test.
+                            if (HexLine.NumberOfDataBytes > 0)  // do we have some data?
+                            {
+                                HexParser.HexParse(out HexLine.DataBytes, HexLine.String.Substring(9, (HexLine.NumberOfDataBytes) * 2));
+
+                                // chcksum calculation
+                                CalculatedChecksum = 0;
+                                // The checksum is the two's complement of the byte sum of the count,
+                                // both address bytes, the type and the data, wrapping modulo 256.
+                                // Example: count 02, address 0000, type 00, data 01 02 sums to 0x05,
+                                // so the checksum is 0xFB.
+                                CalculatedChecksum += HexLine.NumberOfDataBytes;
+                                CalculatedChecksum += (byte)(HexLine.StartAddress >> 8);
+                                CalculatedChecksum += (byte)(HexLine.StartAddress);
+                                CalculatedChecksum += HexLine.RecordType;
+
+                                for (int k = 0; k < HexLine.NumberOfDataBytes; k++)
+                                {
+                                    CalculatedChecksum += HexLine.DataBytes[k];
+                                }
+
+                                CalculatedChecksum = (byte)~CalculatedChecksum;
+                                CalculatedChecksum += 1;
+
+                                if (CalculatedChecksum != HexLine.Checksum) // checksum performed with inverted 2's complement
+                                {
+                                    throw new System.Exception("Checksum Error in line " + HexLine.Line.ToString() + " of " + FileName);
+                                }
+
+                                // Only even byte counts are accepted.
+                                if (HexLine.NumberOfDataBytes % 2 != 0) // odd number of databytes is not valid?!
+                                {
+                                    throw new System.Exception("odd number of Databytes in line " + HexLine.Line.ToString() + " of " + FileName);
+                                }
+                        
+                                // The first data record fixes the returned start address. All later
+                                // data is placed relative to it.
+                                if (FirstLine)
+                                {
+                                    StartAddress              = HexLine.StartAddress;
+                                    CalculatedStartAddress    = HexLine.StartAddress;
+                                    FirstLine = false;
+                                }
+
+                                // Only forward gaps are filled. A record at or below the expected
+                                // address is appended straight after the previous data.
+                                if (HexLine.StartAddress > CalculatedStartAddress)  // add 0xff to next start address
+                                {
+
+                                    byte[] temp = new byte[HexLine.StartAddress - CalculatedStartAddress];
+                                    for (int i = 0; i < temp.Length; i++)
+                                    {
+                                        temp[i] = 0xff;
+                                    }
+                                    ByteList.AddRange(temp);
+                                }
+
+                                ByteList.AddRange(HexLine.DataBytes);           // add databytes to ByteList
+
+                                CalculatedStartAddress += HexLine.NumberOfDataBytes;
+                            }
+                        }
+                        else if (HexLine.RecordType == 0x01)
+                        {
+                            EndOfFile = true;
+                        }
+                        else if (HexLine.RecordType == 0x02 || HexLine.RecordType == 0x04)
+                        {
+                            // Extended segment and linear address records end the read with an
+                            // error, so only 16-bit addresses are handled.
+                            error = String.Concat("unsupported Record Type in line ", HexLine.Line.ToString(), " of ", FileName, "(0x", HexLine.RecordType.ToString("X2"), ")");
+                            failed = true;
+                        }
+                        else
+                        {
+                            error = String.Concat("unknown Record Type in line ", HexLine.Line.ToString(), " of ", FileName, "(0x", HexLine.RecordType.ToString("X2"), ")");
+                            failed = true;
+                        }
+                    }
+
+                    HexLine.String = sr.ReadLine(); // read next string
+                    HexLine.Line++;                 // increase line counter         
+                }
+                if (EndOfFile && !failed)           // no line at all or no endoffile
+                {
+                    b = (byte[])ByteList.ToArray(typeof(byte));
+                }
             
-            // Closing the reader also closes fs.
-            sr.Close();
+            }
+            finally
+            {
+                // Closing the reader also closes fs.
+                sr.Close();
+            }
+            if (failed)
+                throw new System.Exception(error);
         }
 
         public static void Bin(string FileName, out byte[] b)

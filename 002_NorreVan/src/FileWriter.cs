@@ -12,8 +12,14 @@ namespace NorreVan
             FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write);
             BinaryWriter bw = new BinaryWriter(fs);
 
-            bw.Write(b);
-            bw.Close();
+            try
+            {
+                bw.Write(b);
+            }
+            finally
+            {
+                bw.Close();
+            }
         }
     }
 }

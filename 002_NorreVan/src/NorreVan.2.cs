@@ -30,7 +30,7 @@ namespace NorreVan
         public byte[] HardwareArticleNumber;
 
         /// <summary>
-        /// The unique ID starts right after the two string blocks, at byte offset 53.
+        /// The unique ID starts right after the two string blocks, at byte offset 49.
         /// </summary>
         public ulong UniqueID;
 

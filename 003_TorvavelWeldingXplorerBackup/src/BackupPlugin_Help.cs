@@ -126,9 +126,9 @@ internal partial class Module
                                 k = unchecked ((ushort)((uint)k + 1u));
                             }
                             while ((uint)k < (uint)copyLength);
-                        // destPos moves on by the full copyLength even when MaxTargetSize stopped
-                        // the copy early.
-                        destPos = (ushort)((uint)copyLength + (uint)destPos);
+                        // destPos moves on by the full copyLength, but no further than
+                        // MaxTargetSize when that stopped the copy early.
+                        destPos = (ushort)Math.Min((uint)copyLength + (uint)destPos, (uint)MaxTargetSize);
                     }
                     else
                     {
@@ -156,7 +156,7 @@ internal partial class Module
                             while ((uint)k < (uint)runLength);
                         // This skips the repeated value byte, which the loop above only read.
                         srcPos++;
-                        destPos = (ushort)((uint)runLength + (uint)destPos);
+                        destPos = (ushort)Math.Min((uint)runLength + (uint)destPos, (uint)MaxTargetSize);
                     }
                 }
                 else
@@ -651,8 +651,6 @@ namespace Torvavel.Welding.Xplorer.Backup
             {
                 return null;
             }
-            // length can be more than what LZRW_Decompression wrote, so the bytes past that point
-            // come from uninitialised malloc memory.
             Byte[] result = new Byte[length];
             result.Initialize ();
             for (int i = 0; i < length; i++)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using NorreVan;
 using NorreVan.SellaLia;
@@ -96,6 +97,12 @@ namespace SellaLia.Tests
             ReadWriteEeprom.Write(ref comm, ref settings, ref v);
             comm.Dispose();
             Assert.Equal(data, Chargers.Read(charger, Chargers.EepromOffset, 70));
+
+            // The command for it: a .bin with its address stays an EEPROM write.
+            Type program = typeof(ReadWriteEeprom).Assembly.GetType("NorreVan.SellaLia.SellaLia");
+            ushort privileges = (ushort)((ushort)program.GetField("WrEEPROMPrivileges").GetValue(null) | (ushort)program.GetField("WrRawPrivileges").GetValue(null));
+            program.GetMethod("CheckArgs", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "-we", settings.FileName, "-a", "0" }, privileges });
+            Assert.Equal("-we", program.GetField("Action", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         [Fact]
@@ -140,6 +147,8 @@ namespace SellaLia.Tests
             comm.FTDICommand("P", out reply, new byte[2]);
             Flash.WriteTestKonfig(comm, ref konfig, new sSettings { FileType = "bin", StartAddress = 0x6E00 }, v, cpu);
             Flash.ReadLastPage(comm, out reply, settings);
+            // A block that the charger refuses ends the write whatever the file type.
+            Assert.ThrowsAny<Exception>(() => Flash.WriteTestKonfig(comm, ref konfig, new sSettings { StartAddress = 0x6E01 }, v, cpu));
             comm.Dispose();
             Assert.Equal(konfig.Skip(128).Concat(Enumerable.Repeat((byte)0xFF, 56)), reply);
         }

@@ -139,8 +139,9 @@ namespace SellaLia.Tests
 
             Assert.StartsWith("Checksum Error in line 1", Assert.ThrowsAny<Exception>(() => FileReader.IntelHex(File("bad.hex", ":020010000102EC\n:00000001FF\n"), out b, ref start)).Message);
             Assert.StartsWith("odd number of Databytes in line 1", Assert.ThrowsAny<Exception>(() => FileReader.IntelHex(File("odd.hex", ":0100100001EE\n:00000001FF\n"), out b, ref start)).Message);
-            FileReader.IntelHex(File("ext.hex", ":020000040000FA\n:00000001FF\n"), out b, ref start);
-            Assert.Null(b);
+            Assert.StartsWith("unsupported Record Type in line 1", Assert.ThrowsAny<Exception>(() => FileReader.IntelHex(File("ext.hex", ":020000040000FA\n:00000001FF\n"), out b, ref start)).Message);
+            Assert.StartsWith("unknown Record Type in line 1", Assert.ThrowsAny<Exception>(() => FileReader.IntelHex(File("type.hex", ":0000000BF5\n"), out b, ref start)).Message);
+            Assert.StartsWith("invalid initial character in line 2", Assert.ThrowsAny<Exception>(() => FileReader.IntelHex(File("text.hex", ":020010000102EB\nx\n"), out b, ref start)).Message);
         }
 
         [Fact]

@@ -32,6 +32,11 @@ namespace SellaLia.Tests
             {
                 ((Button)Controls.Find(button, true)[0]).PerformClick();
             }
+
+            public void Tick()
+            {
+                typeof(frmSellaLia).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { this, EventArgs.Empty });
+            }
         }
 
         private static readonly Type program = typeof(frmSellaLia).Assembly.GetType("NorreVan.SellaLia.SellaLia");
@@ -149,6 +154,20 @@ namespace SellaLia.Tests
         }
 
         [Fact]
+        public void Window_WithOnlyAnUnreadableCharger_WarnsOnceAndOffersNothing()
+        {
+            program.GetField("mySettings").SetValue(null, new sSettings { FileName = "update.bcf", FileType = "bcf" });
+            using (Window form = new Window())
+            {
+                Chargers.Add(dir, "a", v, 2);
+                Assert.Single(Answering(form.Tick));
+                Assert.Empty(Answering(form.Tick));
+                Assert.False(form.IsEnabled("btnReadMemory"));
+                Assert.False(form.IsEnabled("btnUpdateAusführen"));
+            }
+        }
+
+        [Fact]
         public void ChoosingAChargerInTheList_SelectsIt()
         {
             Chargers.Add(dir, "a", v);
@@ -170,16 +189,15 @@ namespace SellaLia.Tests
             Chargers.Add(dir, "a", v);
             using (Window form = new Window())
             {
-                MethodInfo tick = typeof(frmSellaLia).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance);
                 string broken = Path.Combine(dir, "b.charger");
                 File.WriteAllBytes(broken, new byte[10]);
-                tick.Invoke(form, new object[] { form, EventArgs.Empty });
+                form.Tick();
                 Assert.Equal(1, form.List.Items.Count);
                 Assert.Equal("Serialnummer: 1001", form.Chosen);
 
                 File.Delete(broken);
                 Chargers.Add(dir, "b", Chargers.Info(1002, 3, 3, 0, 1));
-                tick.Invoke(form, new object[] { form, EventArgs.Empty });
+                form.Tick();
                 Assert.Equal(new[] { "1002", "ACSE Charger", "3.0.1" }, form.Row(1));
                 Assert.Equal("No device selected!", form.Chosen);
             }
@@ -223,6 +241,12 @@ namespace SellaLia.Tests
                 Answering(() => form.PressButton("btnReadMemory"));
                 File.Delete(((sSettings)Program("mySettings")).FileName);
                 form.List.Items[0].Selected = true;
+                Assert.False(form.IsEnabled("btnUpdateAusführen"));
+                // Nor does a rescan that finds it alone again.
+                string other = Chargers.Add(dir, "b", Chargers.Info(1002, 3, 3, 0, 1));
+                form.Tick();
+                File.Delete(other);
+                form.Tick();
                 Assert.False(form.IsEnabled("btnUpdateAusführen"));
             }
             byte[] flash = Chargers.Read(charger, Chargers.FlashOffset, 384);

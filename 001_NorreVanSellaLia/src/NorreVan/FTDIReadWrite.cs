@@ -460,7 +460,7 @@ namespace NorreVan
 
             // The echo, count data bytes and four CRC bytes make count + 5; six bytes is the
             // smallest frame accepted.
-            if ((TempDatas[0] != Cmd[0]) || (TempDatas.Length < 0x06) || (TempDatas.Length > (count + 0x05)))
+            if ((TempDatas.Length < 0x06) || (TempDatas[0] != Cmd[0]) || (TempDatas.Length > (count + 0x05)))
                 return 0xFFFA;
 
             int tempLength = TempDatas.Length - 1;
