@@ -3,34 +3,28 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-// Token: 0x0200000F RID: 15
 internal partial class Module
 {
-	// Token: 0x06000031 RID: 49
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcrt", EntryPoint = "malloc")]
 	public static extern unsafe void* @new(uint p0);
 
-	// Token: 0x06000032 RID: 50
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcrt", EntryPoint = "free")]
 	public static extern unsafe void delete(void* p0);
 
-	// Token: 0x06000036 RID: 54
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32")]
 	public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* p0);
 
-	// Token: 0x0600001C RID: 28
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32")]
 	public static extern unsafe int FreeLibrary(HINSTANCE__* p0);
 
-	// Token: 0x0600001E RID: 30 RVA: 0x0000326C File Offset: 0x0000146C
 	public static unsafe int AreFunctionsLoaded()
 	{
 		int result;
@@ -47,7 +41,6 @@ internal partial class Module
 		return result;
 	}
 
-	// Token: 0x0600001F RID: 31 RVA: 0x0000340C File Offset: 0x0000160C
 	public static unsafe void UnloadLibrary()
 	{
 		// The library handle is released before the entry pointers are cleared, and every pointer
