@@ -30,7 +30,7 @@ internal partial class Module
 		int result;
 		// Returns 1 only when every one of these eighteen static pointers is non-null; a single
 		// missing entry makes the whole set count as not loaded.
-		if (Module.cf != null && Module.ce != null && Module.cd != null && Module.cc != null && Module.cb != null && Module.ca != null && Module.bz != null && Module.bx != null && Module.bw != null && Module.bv != null && Module.bu != null && Module.bt != null && Module.bs != null && Module.br != null && Module.bq != null && Module.bp != null && Module.bo != null && Module.bn != null)
+		if (Module.driverLibrary != null && Module.pSetEventNotification != null && Module.pResetDevice != null && Module.pPurge != null && Module.pSetFlowControl != null && Module.pSetTimeouts != null && Module.pSetDataCharacteristics != null && Module.pSetBaudRate != null && Module.pWrite != null && Module.pReadBuffer != null && Module.pReadBufferQueueStatus != null && Module.pRead != null && Module.pReadQueueStatus != null && Module.pClose != null && Module.pOpen != null && Module.pGetDeviceSerialNumber != null && Module.pGetDeviceName != null && Module.pDeviceCount != null)
 		{
 			result = 1;
 		}
@@ -45,32 +45,32 @@ internal partial class Module
 	{
 		// The library handle is released before the entry pointers are cleared, and every pointer
 		// is then reset to null so that the load check reports 0 afterwards.
-		Module.FreeLibrary(Module.cf);
+		Module.FreeLibrary(Module.driverLibrary);
 		// Clearing this handle alone is already enough to make the load check return 0.
-		Module.cf = null;
-		Module.bz = null;
-		Module.bx = null;
-		Module.bt = null;
-		Module.bu = null;
-		Module.bv = null;
-		Module.bw = null;
-		Module.ca = null;
-		Module.cb = null;
-		Module.cc = null;
-		Module.ce = null;
-		Module.bs = null;
-		Module.br = null;
-		Module.bq = null;
-		Module.bp = null;
-		Module.cd = null;
-		Module.bo = null;
-		Module.bn = null;
+		Module.driverLibrary = null;
+		Module.pSetDataCharacteristics = null;
+		Module.pSetBaudRate = null;
+		Module.pRead = null;
+		Module.pReadBufferQueueStatus = null;
+		Module.pReadBuffer = null;
+		Module.pWrite = null;
+		Module.pSetTimeouts = null;
+		Module.pSetFlowControl = null;
+		Module.pPurge = null;
+		Module.pSetEventNotification = null;
+		Module.pReadQueueStatus = null;
+		Module.pClose = null;
+		Module.pOpen = null;
+		Module.pGetDeviceSerialNumber = null;
+		Module.pResetDevice = null;
+		Module.pGetDeviceName = null;
+		Module.pDeviceCount = null;
 	}
 
-	// The driver library (cf) and its entry points, one for each FTDIAccess member that calls it;
-	// dc() fills them, and all stay null where no driver can be loaded.
-	internal static unsafe HINSTANCE__* cf;
-	internal static unsafe void* bn, bo, bp, bq, br, bs, bt, bu, bv, bw, bx, bz, ca, cb, cc, cd, ce;
+	// The driver library and its entry points, one for each FTDIAccess member that calls it;
+	// LoadDriver() fills them, and all stay null where no driver can be loaded.
+	internal static unsafe HINSTANCE__* driverLibrary;
+	internal static unsafe void* pDeviceCount, pGetDeviceName, pGetDeviceSerialNumber, pOpen, pClose, pReadQueueStatus, pRead, pReadBufferQueueStatus, pReadBuffer, pWrite, pSetBaudRate, pSetDataCharacteristics, pSetTimeouts, pSetFlowControl, pPurge, pResetDevice, pSetEventNotification;
 
 	// Windows loads the driver as ftd2xx.dll through kernel32, other systems as libftd2xx.so
 	// through the dynamic linker.
@@ -87,49 +87,49 @@ internal partial class Module
 
 	private static unsafe void* Entry(string name)
 	{
-		return unix ? dlsym(Module.cf, name) : GetProcAddress(Module.cf, name);
+		return unix ? dlsym(Module.driverLibrary, name) : GetProcAddress(Module.driverLibrary, name);
 	}
 
 	/// <summary>
 	/// Loads the D2XX driver once. Without it every entry stays null, so AreFunctionsLoaded
 	/// reports 0 and FTDIAccess finds no device.
 	/// </summary>
-	public static unsafe void dc()
+	public static unsafe void LoadDriver()
 	{
 		try
 		{
 			if (unix)
 			{
-				Module.cf = dlopen("libftd2xx.so", 2);
+				Module.driverLibrary = dlopen("libftd2xx.so", 2);
 			}
 			else
 			{
 				fixed (byte* name = System.Text.Encoding.ASCII.GetBytes("ftd2xx.dll\0"))
 				{
-					Module.cf = Module.LoadLibraryA((sbyte*)name);
+					Module.driverLibrary = Module.LoadLibraryA((sbyte*)name);
 				}
 			}
-			if (Module.cf == null)
+			if (Module.driverLibrary == null)
 			{
 				return;
 			}
-			Module.bn = Module.bo = Module.bp = Entry("FT_ListDevices"); // DeviceCount, GetDeviceName, GetDeviceSerialNumber
-			Module.bq = Entry("FT_Open");
-			Module.br = Entry("FT_Close");
-			Module.bs = Module.bu = Module.ce = Entry("FT_GetQueueStatus"); // both Reads, SetEventNotification
-			Module.bt = Module.bv = Entry("FT_Read"); // both Reads
-			Module.bw = Entry("FT_Write");
-			Module.bx = Entry("FT_SetBaudRate");
-			Module.bz = Entry("FT_SetDataCharacteristics");
-			Module.ca = Entry("FT_SetTimeouts");
-			Module.cb = Entry("FT_SetFlowControl");
-			Module.cc = Entry("FT_Purge");
-			Module.cd = Entry("FT_ResetDevice");
+			Module.pDeviceCount = Module.pGetDeviceName = Module.pGetDeviceSerialNumber = Entry("FT_ListDevices"); // DeviceCount, GetDeviceName, GetDeviceSerialNumber
+			Module.pOpen = Entry("FT_Open");
+			Module.pClose = Entry("FT_Close");
+			Module.pReadQueueStatus = Module.pReadBufferQueueStatus = Module.pSetEventNotification = Entry("FT_GetQueueStatus"); // both Reads, SetEventNotification
+			Module.pRead = Module.pReadBuffer = Entry("FT_Read"); // both Reads
+			Module.pWrite = Entry("FT_Write");
+			Module.pSetBaudRate = Entry("FT_SetBaudRate");
+			Module.pSetDataCharacteristics = Entry("FT_SetDataCharacteristics");
+			Module.pSetTimeouts = Entry("FT_SetTimeouts");
+			Module.pSetFlowControl = Entry("FT_SetFlowControl");
+			Module.pPurge = Entry("FT_Purge");
+			Module.pResetDevice = Entry("FT_ResetDevice");
 		}
 		catch (Exception)
 		{
 			// No loader on this system: the driver counts as missing.
-			Module.cf = null;
+			Module.driverLibrary = null;
 		}
 	}
 

@@ -187,7 +187,7 @@ namespace Torvavel.Common.Library.Zenlatro.FTDI
 			array.Initialize();
 			FTDIAccess.zeroDatas = array;
 			// This runs once per AppDomain, before the first use of FTDIAccess.
-			Module.dc();
+			Module.LoadDriver();
 		}
 
 		// D2XX values for FT_ListDevices and FT_Purge.
