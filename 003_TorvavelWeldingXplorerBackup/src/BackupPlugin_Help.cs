@@ -275,19 +275,19 @@ internal partial class Module
         return (ushort)destPos;
     }
 
-    internal static int s_OutputFromInputWc274 = 0;
+    internal static int s_bitbuffer = 0;
 
-    internal static int s_InputFromBufWc274 = 0;
+    internal static int s_outsize = 0;
 
     internal static uint s_inpos = 0;
 
     internal static int s_puteof = 0;
 
-    internal static int s_getcount_Wc274 = 0;
+    internal static int s_getcount = 0;
 
     internal static int s_getstep = 0;
 
-    internal static int s_putcount_Wc274 = 0;
+    internal static int s_putcount = 0;
 
     internal static int s_putbytes = 0;
 
@@ -305,9 +305,9 @@ internal partial class Module
 
     internal static int s_bit_index_lrb = 0;
 
-    //function     : br
+    //function     : get_bit
     //returns      : int
-    public static unsafe int br ()
+    public static unsafe int get_bit ()
     {
         // Reads the input one bit at a time, most significant bit first. The index counts down,
         // and 0 means a new byte is needed. A new byte sets it to 7, and this bit consumes it.
@@ -325,7 +325,7 @@ internal partial class Module
             }
             s_last_returned_byte = *((Byte *)((long)s_inbuf + (long)s_inpos));
             s_inpos = s_inpos + 1;
-            s_getcount_Wc274 = s_getcount_Wc274 + 1;
+            s_getcount = s_getcount + 1;
             s_bit_index_lrb = 7;
         }
         // Only the low 8 bits of s_last_returned_byte count. Doubling moves the next bit into bit
@@ -336,10 +336,10 @@ internal partial class Module
         return (int)bit;
     }
 
-    //function     : bs
+    //function     : get_bits
     //arguments    : unsigned short bits
     //returns      : unsigned short
-    public static unsafe ushort bs (ushort bits)
+    public static unsafe ushort get_bits (ushort bits)
     {
         // Reads bits of data, least significant first: the first bit read goes into bit 0. When
         // input is exhausted, the bits that are missing stay 0.
@@ -363,7 +363,7 @@ internal partial class Module
                     {
                         s_last_returned_byte = *((Byte *)((long)s_inbuf + (long)s_inpos));
                         s_inpos = s_inpos + 1;
-                        s_getcount_Wc274 = s_getcount_Wc274 + 1;
+                        s_getcount = s_getcount + 1;
                         s_bit_index_lrb = 7;
                     }
                 }
@@ -493,7 +493,7 @@ internal partial class Module
         int a = SIX_ROOT;
         do
         {
-            a = br () != 0 ? s_right[a] : s_left[a];
+            a = get_bit () != 0 ? s_right[a] : s_left[a];
         }
         while (a <= SIX_MAXCHAR && s_puteof == 0);
         if (a <= SIX_MAXCHAR)
@@ -502,64 +502,65 @@ internal partial class Module
         return a - SIX_SUCCMAX;
     }
 
-    //function     : bw
+    //function     : put_bit
     //arguments    : int obit
     //returns      : int
-    public static unsafe int bw (int obit)
+    public static unsafe int put_bit (int obit)
     {
         // Bits go into an accumulator, oldest bit most significant. After 8 bits the low byte is
         // stored and the higher bits drop out in the sbyte cast.
-        s_OutputFromInputWc274 = s_OutputFromInputWc274 * 2;
+        s_bitbuffer = s_bitbuffer * 2;
         if (obit != 0)
-            s_OutputFromInputWc274 = s_OutputFromInputWc274 | 1;
+            s_bitbuffer = s_bitbuffer | 1;
         s_putstep = s_putstep + 1;
         if (s_putstep == 8)
         {
             // The output grows 100 bytes at a time. realloc returning null loses the old pointer,
             // and the call returns -1.
-            if (s_putcount_Wc274 >= s_InputFromBufWc274)
+            if (s_putcount >= s_outsize)
             {
-                s_InputFromBufWc274 = s_InputFromBufWc274 + 100;
-                s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_InputFromBufWc274);
+                s_outsize = s_outsize + 100;
+                s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_outsize);
                 if ((void *)s_outbuf == null)
                 {
                     return -1;
                 }
             }
-            *((sbyte *)((long)s_outbuf + s_putcount_Wc274)) = unchecked ((sbyte)s_OutputFromInputWc274);
-            s_putcount_Wc274 = s_putcount_Wc274 + 1;
+            *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)s_bitbuffer);
+            s_putcount = s_putcount + 1;
             s_putstep = 0;
             s_putbytes = s_putbytes + 1;
         }
         return 0;
     }
 
-    //function     : bx
+    //function     : put_bits
     //arguments    : int code, int bits
     //returns      : int
-    public static unsafe int bx (int code, int bits)
+    public static unsafe int put_bits (int code, int bits)
     {
-        // Writes the low bits of code, least significant first, into the same accumulator as bw.
+        // Writes the low bits of code, least significant first, into the same accumulator as
+        // put_bit.
         int count = 0;
         while (count < bits)
         {
-            s_OutputFromInputWc274 = s_OutputFromInputWc274 * 2;
+            s_bitbuffer = s_bitbuffer * 2;
             if ((code & 1) != 0)
-                s_OutputFromInputWc274 = s_OutputFromInputWc274 | 1;
+                s_bitbuffer = s_bitbuffer | 1;
             s_putstep = s_putstep + 1;
             if (s_putstep == 8)
             {
-                if (s_putcount_Wc274 >= s_InputFromBufWc274)
+                if (s_putcount >= s_outsize)
                 {
-                    s_InputFromBufWc274 = s_InputFromBufWc274 + 100;
-                    s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_InputFromBufWc274);
+                    s_outsize = s_outsize + 100;
+                    s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_outsize);
                     if ((void *)s_outbuf == null)
                     {
                         return -1;
                     }
                 }
-                *((sbyte *)((long)s_outbuf + s_putcount_Wc274)) = unchecked ((sbyte)s_OutputFromInputWc274);
-                s_putcount_Wc274 = s_putcount_Wc274 + 1;
+                *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)s_bitbuffer);
+                s_putcount = s_putcount + 1;
                 s_putstep = 0;
                 s_putbytes = s_putbytes + 1;
             }
@@ -569,25 +570,25 @@ internal partial class Module
         return 0;
     }
 
-    //function     : bz
+    //function     : flush_bits
     //returns      : int
-    public static unsafe int bz ()
+    public static unsafe int flush_bits ()
     {
         // Flushes a part-filled byte by shifting the pending bits to the top, with the low bits
         // zero. For example, 3 pending bits are shifted left by 5.
         if (s_putstep > 0)
         {
-            if (s_putcount_Wc274 >= s_InputFromBufWc274)
+            if (s_putcount >= s_outsize)
             {
-                s_InputFromBufWc274 = s_InputFromBufWc274 + 100;
-                s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_InputFromBufWc274);
+                s_outsize = s_outsize + 100;
+                s_outbuf = (byte *)realloc ((void *)s_outbuf, (uint)s_outsize);
                 if ((void *)s_outbuf == null)
                 {
                     return -1;
                 }
             }
-            *((sbyte *)((long)s_outbuf + s_putcount_Wc274)) = unchecked ((sbyte)(s_OutputFromInputWc274 << 8 - s_putstep));
-            s_putcount_Wc274 = s_putcount_Wc274 + 1;
+            *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)(s_bitbuffer << 8 - s_putstep));
+            s_putcount = s_putcount + 1;
             s_putbytes = s_putbytes + 1;
         }
         return 0;
@@ -696,7 +697,7 @@ namespace Torvavel.Welding.Xplorer.Backup
                     // from the end of the copy.
                     int index = (code - Module.SIX_FIRSTCODE) / Module.SIX_CODESPERRANGE;
                     int length = code - Module.SIX_FIRSTCODE + Module.SIX_MINCOPY - index * Module.SIX_CODESPERRANGE;
-                    int distance = Module.bs ((ushort)Module.s_copybits[index]) + length + copyMins[index];
+                    int distance = Module.get_bits ((ushort)Module.s_copybits[index]) + length + copyMins[index];
                     long from = result.Length - distance;
                     if (from < 0 || Module.s_puteof != 0)
                         break;
