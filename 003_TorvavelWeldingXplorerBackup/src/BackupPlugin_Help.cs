@@ -54,67 +54,67 @@ internal partial class Module
             return 0;
         // Bytes 1 and 2 hold the first 16 control bits, high byte first, so token data starts at
         // offset 3. A source shorter than 3 bytes gets zero control bits.
-        ushort controlBits = (uint)SourceSize >= 3u ? unchecked ((ushort)(*((Byte *)((long)Source + 1)) * 256 + *((Byte *)((long)Source + 2)))) : (ushort)0;
+        ushort controlBits = SourceSize >= 3 ? (ushort)(Source[1] * 256 + Source[2]) : (ushort)0;
         ushort runLength;
         ushort k;
         ushort copyLength;
         ushort offset;
         Byte bitsLeft = 16;
-        if (*((Byte *)((long)Source)) == 128)
+        if (*Source == 128)
         {
             destPos = 1;
-            if ((uint)destPos < (uint)SourceSize)
-                while ((uint)destPos < (uint)MaxTargetSize)
+            if (destPos < SourceSize)
+                while (destPos < MaxTargetSize)
                 {
-                    *((Byte *)((long)Dest + destPos - 1)) = *((Byte *)((long)destPos + (long)Source));
+                    Dest[destPos - 1] = Source[destPos];
                     destPos++;
-                    if ((uint)destPos >= (uint)SourceSize)
+                    if (destPos >= SourceSize)
                         break;
                 }
             // This returns SourceSize - 1 even when MaxTargetSize cut the copy short, so it can be
             // more than the number of bytes written.
-            return (ushort)((uint)SourceSize - 1);
+            return (ushort)(SourceSize - 1);
         }
         else
-        if ((uint)3 < (uint)SourceSize)
-            while ((uint)destPos < (uint)MaxTargetSize)
+        if (3 < SourceSize)
+            while (destPos < MaxTargetSize)
             {
                 if (bitsLeft == 0)
                 {
-                    if ((uint)srcPos + 1u >= (uint)SourceSize)
+                    if (srcPos + 1 >= SourceSize)
                         break;
                     // A new control word is read high byte first. Bits are taken from the top, one
                     // per token.
-                    controlBits = (ushort)((uint)*((Byte *)((long)srcPos + (long)Source)) << 8);
+                    controlBits = (ushort)(Source[srcPos] << 8);
                     srcPos++;
-                    controlBits = (ushort)((uint)*((Byte *)((long)srcPos + (long)Source)) + (uint)controlBits);
+                    controlBits = (ushort)(Source[srcPos] + controlBits);
                     srcPos++;
                     bitsLeft = 16;
                 }
                 // A set top bit marks a back-reference or a run; a clear bit marks one literal
                 // byte.
-                if ((ushort)((uint)controlBits & 32768) != 0)
+                if ((controlBits & 32768) != 0)
                 {
-                    if ((uint)srcPos + 1u >= (uint)SourceSize)
+                    if (srcPos + 1 >= SourceSize)
                         break;
                     // The 12-bit offset is the first byte shifted left by 4 plus the high nibble
                     // of the next byte. For example, 0x01 0x23 gives offset 0x012 = 18 and low
                     // nibble 3.
-                    offset = (ushort)((uint)*((Byte *)((long)srcPos + (long)Source)) << 4);
+                    offset = (ushort)(Source[srcPos] << 4);
                     srcPos++;
-                    Byte nextByte = *((Byte *)((long)srcPos + (long)Source));
-                    offset += (ushort)((uint)nextByte >> 4);
-                    if ((uint)offset != 0)
+                    Byte nextByte = Source[srcPos];
+                    offset += (ushort)(nextByte >> 4);
+                    if (offset != 0)
                     {
                         // An offset that reaches back before the start of the output ends
                         // decoding.
-                        if ((uint)offset > (uint)destPos)
+                        if (offset > destPos)
                             break;
                         // The low nibble plus 3 gives a copy length of 3 to 18 bytes.
-                        copyLength = (ushort)((uint)((Byte)((uint)nextByte & 15)) + 3);
+                        copyLength = (ushort)((nextByte & 15) + 3);
                         srcPos++;
                         k = 0;
-                        if ((uint)k < (uint)copyLength)
+                        if (k < copyLength)
                             do
                             {
                                 // The bytes are copied one at a time so that an offset smaller
@@ -122,60 +122,59 @@ internal partial class Module
                                 int target = destPos + k;
                                 if (target >= MaxTargetSize)
                                     break;
-                                *((Byte *)((long)target + (long)Dest)) = *((Byte *)((long)Dest + destPos + (k - offset)));
-                                k = unchecked ((ushort)((uint)k + 1u));
+                                Dest[target] = Dest[destPos + (k - offset)];
+                                k++;
                             }
-                            while ((uint)k < (uint)copyLength);
+                            while (k < copyLength);
                         // destPos moves on by the full copyLength, but no further than
                         // MaxTargetSize when that stopped the copy early.
-                        destPos = (ushort)Math.Min((uint)copyLength + (uint)destPos, (uint)MaxTargetSize);
+                        destPos = (ushort)Math.Min(copyLength + destPos, MaxTargetSize);
                     }
                     else
                     {
                         // A run needs two more bytes after the current one, the length byte and
                         // the value byte.
-                        if ((uint)srcPos + 2u >= (uint)SourceSize)
+                        if (srcPos + 2 >= SourceSize)
                             break;
                         // Offset 0 marks a run. Its length is the low nibble as the high byte plus
                         // the next byte plus 16, so 16 to 4111 bytes. The byte after that is the
                         // one repeated.
-                        runLength = (ushort)((uint)nextByte << 8);
+                        runLength = (ushort)(nextByte << 8);
                         srcPos++;
-                        runLength = (ushort)((uint)runLength + (uint)*((Byte *)((long)srcPos + (long)Source)) + 16);
+                        runLength = (ushort)(runLength + Source[srcPos] + 16);
                         srcPos++;
                         k = 0;
-                        if ((uint)k < (uint)runLength)
+                        if (k < runLength)
                             do
                             {
                                 int target = destPos + k;
                                 if (target >= MaxTargetSize)
                                     break;
-                                *((Byte *)((long)target + (long)Dest)) = *((Byte *)((long)srcPos + (long)Source));
-                                k = unchecked ((ushort)((uint)k + 1u));
+                                Dest[target] = Source[srcPos];
+                                k++;
                             }
-                            while ((uint)k < (uint)runLength);
+                            while (k < runLength);
                         // This skips the repeated value byte, which the loop above only read.
                         srcPos++;
-                        destPos = (ushort)Math.Min((uint)runLength + (uint)destPos, (uint)MaxTargetSize);
+                        destPos = (ushort)Math.Min(runLength + destPos, MaxTargetSize);
                     }
                 }
                 else
                 {
-                    if ((uint)srcPos >= (uint)SourceSize)
+                    if (srcPos >= SourceSize)
                         break;
-                    *((Byte *)((long)destPos + (long)Dest)) = *((Byte *)((long)srcPos + (long)Source));
+                    Dest[destPos] = Source[srcPos];
                     destPos++;
                     srcPos++;
                 }
                 controlBits <<= 1;
-                // Adding 255 to a Byte wraps round, so this takes one off bitsLeft. Each control
-                // word covers 16 tokens.
-                bitsLeft += 255;
+                // Each control word covers 16 tokens.
+                bitsLeft--;
                 // Decoding also stops when the input is used up at a token boundary, even if
                 // control bits remain.
-                if ((uint)srcPos >= (uint)SourceSize)
+                if (srcPos >= SourceSize)
                     break;
-            };
+            }
         // The result is the number of bytes decoded, up to MaxTargetSize.
         return destPos;
     }
@@ -209,38 +208,38 @@ internal partial class Module
             }
             if (bitsUsed == 16)
             {
-                *((Byte *)((long)Dest + controlPos)) = (Byte)(controlBits >> 8);
-                *((Byte *)((long)Dest + controlPos + 1)) = (Byte)controlBits;
+                Dest[controlPos] = (Byte)(controlBits >> 8);
+                Dest[controlPos + 1] = (Byte)controlBits;
                 controlPos = destPos;
                 destPos += 2;
                 controlBits = 0;
                 bitsUsed = 0;
             }
-            Byte current = *((Byte *)((long)Source + srcPos));
+            Byte current = Source[srcPos];
             int runLength = 1;
-            while (srcPos + runLength < SourceSize && runLength < 4111 && *((Byte *)((long)Source + srcPos + runLength)) == current)
+            while (srcPos + runLength < SourceSize && runLength < 4111 && Source[srcPos + runLength] == current)
                 runLength++;
             int matchLength = 0;
             int offset = 0;
             if (runLength < 16 && srcPos + 3 <= SourceSize)
             {
                 // The last place where the same three bytes began, found by their hash.
-                int hash = ((current << 8) ^ (*((Byte *)((long)Source + srcPos + 1)) << 4) ^ *((Byte *)((long)Source + srcPos + 2))) & 4095;
+                int hash = ((current << 8) ^ (Source[srcPos + 1] << 4) ^ Source[srcPos + 2]) & 4095;
                 int candidate = lastSeen[hash];
                 lastSeen[hash] = srcPos;
                 offset = srcPos - candidate;
                 if (candidate >= 0 && offset <= 4095)
-                    while (matchLength < 18 && srcPos + matchLength < SourceSize && *((Byte *)((long)Source + candidate + matchLength)) == *((Byte *)((long)Source + srcPos + matchLength)))
+                    while (matchLength < 18 && srcPos + matchLength < SourceSize && Source[candidate + matchLength] == Source[srcPos + matchLength])
                         matchLength++;
             }
             if (runLength >= 16)
             {
                 // Offset 0 marks a run: the length less 16 in 12 bits, then the byte.
                 controlBits |= (uint)(32768 >> bitsUsed);
-                *((Byte *)((long)Dest + destPos)) = 0;
-                *((Byte *)((long)Dest + destPos + 1)) = (Byte)((runLength - 16) >> 8);
-                *((Byte *)((long)Dest + destPos + 2)) = (Byte)(runLength - 16);
-                *((Byte *)((long)Dest + destPos + 3)) = current;
+                Dest[destPos] = 0;
+                Dest[destPos + 1] = (Byte)((runLength - 16) >> 8);
+                Dest[destPos + 2] = (Byte)(runLength - 16);
+                Dest[destPos + 3] = current;
                 destPos += 4;
                 srcPos += runLength;
             }
@@ -248,14 +247,14 @@ internal partial class Module
             {
                 // A 12-bit offset and the length less 3 in the low nibble.
                 controlBits |= (uint)(32768 >> bitsUsed);
-                *((Byte *)((long)Dest + destPos)) = (Byte)(offset >> 4);
-                *((Byte *)((long)Dest + destPos + 1)) = (Byte)(((offset & 15) << 4) | (matchLength - 3));
+                Dest[destPos] = (Byte)(offset >> 4);
+                Dest[destPos + 1] = (Byte)(((offset & 15) << 4) | (matchLength - 3));
                 destPos += 2;
                 srcPos += matchLength;
             }
             else
             {
-                *((Byte *)((long)Dest + destPos)) = current;
+                Dest[destPos] = current;
                 destPos++;
                 srcPos++;
             }
@@ -264,14 +263,14 @@ internal partial class Module
         free ((void *)lastSeen);
         if (stored || destPos >= (int)SourceSize)
         {
-            *((Byte *)((long)Dest)) = 128;
+            *Dest = 128;
             for (int i = 0; i < SourceSize; i++)
-                *((Byte *)((long)Dest + i + 1)) = *((Byte *)((long)Source + i));
-            return (ushort)((uint)SourceSize + 1);
+                Dest[i + 1] = Source[i];
+            return (ushort)(SourceSize + 1);
         }
-        *((Byte *)((long)Dest)) = 0;
-        *((Byte *)((long)Dest + controlPos)) = (Byte)(controlBits >> 8);
-        *((Byte *)((long)Dest + controlPos + 1)) = (Byte)controlBits;
+        *Dest = 0;
+        Dest[controlPos] = (Byte)(controlBits >> 8);
+        Dest[controlPos + 1] = (Byte)controlBits;
         return (ushort)destPos;
     }
 
@@ -323,15 +322,15 @@ internal partial class Module
                 s_puteof = 1;
                 return (int)0;
             }
-            s_last_returned_byte = *((Byte *)((long)s_inbuf + (long)s_inpos));
+            s_last_returned_byte = s_inbuf[s_inpos];
             s_inpos = s_inpos + 1;
             s_getcount = s_getcount + 1;
             s_bit_index_lrb = 7;
         }
         // Only the low 8 bits of s_last_returned_byte count. Doubling moves the next bit into bit
         // 7.
-        Byte bit = unchecked ((byte)(((uint)((Byte)s_last_returned_byte)) >> 7));
-        bit = unchecked ((byte)(bit & 1));
+        Byte bit = (Byte)((Byte)s_last_returned_byte >> 7);
+        bit = (Byte)(bit & 1);
         s_last_returned_byte *= 2;
         return (int)bit;
     }
@@ -346,7 +345,7 @@ internal partial class Module
         uint remaining = bits;
         ushort mask = 1;
         ushort value = 0;
-        if (0u < (uint)bits)
+        if (0 < bits)
             do
             {
                 int bitIndex = s_bit_index_lrb;
@@ -361,7 +360,7 @@ internal partial class Module
                     }
                     else
                     {
-                        s_last_returned_byte = *((Byte *)((long)s_inbuf + (long)s_inpos));
+                        s_last_returned_byte = s_inbuf[s_inpos];
                         s_inpos = s_inpos + 1;
                         s_getcount = s_getcount + 1;
                         s_bit_index_lrb = 7;
@@ -369,14 +368,14 @@ internal partial class Module
                 }
                 if (haveByte)
                 {
-                    Byte bit = unchecked ((byte)(((uint)((Byte)s_last_returned_byte)) >> 7));
-                    bit = unchecked ((byte)(bit & 1));
+                    Byte bit = (Byte)((Byte)s_last_returned_byte >> 7);
+                    bit = (Byte)(bit & 1);
                     s_last_returned_byte *= 2;
-                    if ((uint)bit != 0)
-                        value = (ushort)((uint)value | (uint)mask);
+                    if (bit != 0)
+                        value = (ushort)(value | mask);
                 }
-                mask = unchecked ((ushort)(mask << 1));
-                remaining = unchecked ((uint)(remaining - 1));
+                mask = (ushort)(mask << 1);
+                remaining = remaining - 1;
             }
             while (remaining > 0u);
         return value;
@@ -526,7 +525,7 @@ internal partial class Module
                     return -1;
                 }
             }
-            *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)s_bitbuffer);
+            s_outbuf[s_putcount] = unchecked ((byte)s_bitbuffer);
             s_putcount = s_putcount + 1;
             s_putstep = 0;
             s_putbytes = s_putbytes + 1;
@@ -559,7 +558,7 @@ internal partial class Module
                         return -1;
                     }
                 }
-                *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)s_bitbuffer);
+                s_outbuf[s_putcount] = unchecked ((byte)s_bitbuffer);
                 s_putcount = s_putcount + 1;
                 s_putstep = 0;
                 s_putbytes = s_putbytes + 1;
@@ -587,7 +586,7 @@ internal partial class Module
                     return -1;
                 }
             }
-            *((sbyte *)((long)s_outbuf + s_putcount)) = unchecked ((sbyte)(s_bitbuffer << 8 - s_putstep));
+            s_outbuf[s_putcount] = unchecked ((byte)(s_bitbuffer << 8 - s_putstep));
             s_putcount = s_putcount + 1;
             s_putbytes = s_putbytes + 1;
         }
@@ -613,7 +612,7 @@ namespace Torvavel.Welding.Xplorer.Backup
             }
             Byte *source = (Byte *)Module.malloc ((uint)Source.Length);
             for (int i = 0; i < Source.Length; i++)
-                *((Byte *)(i + (long)source)) = Source[i];
+                source[i] = Source[i];
             // The output buffer has one byte more than the input: input that doesn't pack smaller
             // is stored behind the one flag byte.
             Byte *dest = (Byte *)Module.malloc ((uint)Source.Length + 1);
@@ -626,7 +625,7 @@ namespace Torvavel.Welding.Xplorer.Backup
             Byte[] result = new Byte[length];
             result.Initialize ();
             for (int i = 0; i < length; i++)
-                result[i] = *((Byte *)((long)dest + i));
+                result[i] = dest[i];
             Module.free ((void *)dest);
             // 65535 bytes that don't pack would need 65536, which the ushort length can't hold.
             return length == 0 ? null : result;
@@ -643,9 +642,9 @@ namespace Torvavel.Welding.Xplorer.Backup
             }
             Byte *source = (Byte *)Module.malloc ((uint)Source.Length);
             for (int i = 0; i < Source.Length; i++)
-                *((Byte *)(i + (long)source)) = Source[i];
+                source[i] = Source[i];
             // The decode buffer is always the 65535-byte maximum, whatever the packed size.
-            Byte *dest = (Byte *)Module.malloc ((uint)65535);
+            Byte *dest = (Byte *)Module.malloc (65535);
             ushort length = Module.LZRW_Decompression (source, dest, (ushort)Source.Length, (ushort)65535);
             Module.free ((void *)source);
             if (dest == null)
@@ -655,7 +654,7 @@ namespace Torvavel.Welding.Xplorer.Backup
             Byte[] result = new Byte[length];
             result.Initialize ();
             for (int i = 0; i < length; i++)
-                result[i] = *((Byte *)((long)dest + i));
+                result[i] = dest[i];
             Module.free ((void *)dest);
             return result;
         }
@@ -669,7 +668,7 @@ namespace Torvavel.Welding.Xplorer.Backup
             System.IO.MemoryStream result = new System.IO.MemoryStream ();
             Byte *source = (Byte *)Module.malloc ((uint)Source.Length + 1);
             for (int i = 0; i < Source.Length; i++)
-                *((Byte *)(i + (long)source)) = Source[i];
+                source[i] = Source[i];
             Module.s_inbuf = source;
             Module.s_insize = (uint)Source.Length;
             Module.s_inpos = 0;
