@@ -23,8 +23,8 @@ namespace NorreVan.SellaLia
 
         #endregion
 
-        Queue lhsbMessageQueue = new Queue();					// the Message-buffer for real-time priority
-        AutoResetEvent lhsbMessageQueueEvent = new AutoResetEvent(false);
+        Queue messageQueue = new Queue();					// the Message-buffer for real-time priority
+        AutoResetEvent messageQueueEvent = new AutoResetEvent(false);
 
         #region Constructor
         /// <summary>
@@ -451,7 +451,7 @@ namespace NorreVan.SellaLia
                             DeviceDescription[0].DeviceName = FTDIAccess.GetDeviceName(i - 1);
                             // A device is kept when its name occurs anywhere in this string, so a
                             // name matching only part of an entry is kept as well.
-                            if (DeviceDescription[0].DeviceName != null && "ACSE_USB,Battery Charger ACSE_1000_01;".IndexOf(DeviceDescription[0].DeviceName) >= 0)
+                            if (DeviceDescription[0].DeviceName != null && NorreVan.SupportedFTDIDevices.IndexOf(DeviceDescription[0].DeviceName) >= 0)
                             {
                                 DeviceDescription[0].DeviceNr = i - 1;
                                 DeviceDescription[0].SerialNumber = FTDIAccess.GetDeviceSerialNumber(i - 1);
@@ -465,7 +465,6 @@ namespace NorreVan.SellaLia
                             throw new System.Exception("The number of FTDI - devices has changed during reading the data of the devices. \nIn function FindFTDIDevices");
                         }
                     }
-                    DeviceDescription = new sFTDIDeviceDescription[ftdiDescriptions.Count];
                     DeviceDescription = (sFTDIDeviceDescription[])ftdiDescriptions.ToArray(typeof(sFTDIDeviceDescription));
                 }
             }

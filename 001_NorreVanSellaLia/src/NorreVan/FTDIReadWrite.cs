@@ -27,8 +27,8 @@ namespace NorreVan
         private bool readIsRunning = false;
         private bool threadsShouldClose = false;
 
-        private Queue lhsbMessageQueue = new Queue();					// the Message-buffer for real-time priority
-        private AutoResetEvent lhsbMessageQueueEvent = new AutoResetEvent(false);
+        private Queue messageQueue = new Queue();					// the Message-buffer for real-time priority
+        private AutoResetEvent messageQueueEvent = new AutoResetEvent(false);
 
         byte[] writeBuffer = new byte[384];						// write buffer for start-byte, adress, command, csum and data
 
@@ -79,7 +79,7 @@ namespace NorreVan
                         // event, and the array is trimmed to the number actually read.
                         byte[] array_help = new byte[read_count_device]; //array with size of bytes
                         uint read_count_ok = ftdiDevice.Read(array_help);
-                        tempDatas = new byte[(long)read_count_ok]; //array is copyed to tempData
+                        tempDatas = new byte[read_count_ok]; //array is copyed to tempData
                         for (uint k = 0; k < read_count_ok; k++)
                             tempDatas[k] = array_help[k];
                     }
@@ -87,13 +87,13 @@ namespace NorreVan
                         tempDatas = ftdiDevice.Read();
 
                     // The queue is shared with ReadBytes, which dequeues on the caller's thread.
-                    lock (lhsbMessageQueue)
+                    lock (messageQueue)
                     {
-                        lhsbMessageQueue.Enqueue(tempDatas); // read results in the buffer
+                        messageQueue.Enqueue(tempDatas); // read results in the buffer
                     }
                     // Set only after the enqueue, so a woken ReadBytes finds the chunk already
                     // queued.
-                    lhsbMessageQueueEvent.Set();
+                    messageQueueEvent.Set();
                 }
             }
             readEvent.Close();
@@ -107,7 +107,7 @@ namespace NorreVan
         /// </summary>
         public bool ReadBytes(out byte[] ReceivedBytes, int Timeout)
         {
-            if (lhsbMessageQueueEvent.WaitOne(Timeout, true) == false)
+            if (messageQueueEvent.WaitOne(Timeout, true) == false)
             {
                 ReceivedBytes = null;
                 return false;
@@ -117,14 +117,14 @@ namespace NorreVan
                 ArrayList tempRecDatas = new ArrayList();
                 int QueuCount;
                 int i;
-                lock (lhsbMessageQueue)
+                lock (messageQueue)
                 {
                     // Count is taken once under the lock; chunks enqueued after this are left for
                     // the next call.
-                    QueuCount = lhsbMessageQueue.Count;
+                    QueuCount = messageQueue.Count;
                     for (i = 0; i < QueuCount; i++)
                     {
-                        tempRecDatas.AddRange((byte[])lhsbMessageQueue.Dequeue());
+                        tempRecDatas.AddRange((byte[])messageQueue.Dequeue());
                     }
                 }
                 ReceivedBytes = (byte[])tempRecDatas.ToArray(typeof(byte));
@@ -219,14 +219,11 @@ namespace NorreVan
         private ushort send_1(uint count, ushort TimeOut, string ack)
         {
             int i = 0;
-            string ack2;
-            ack2 = ack;
             ftdiDevice.Write(writeBuffer, count);
             if (TimeOut != 0)
             {
                 byte[] TempDatas = null;
                 bool considered = false;
-                ack2 = ack2.ToLower();
 
                 for (i = 0; (i < 5) && (considered == false); i++)  //was 13 changed because of string of update.hex 02.01.007 is to long
                 {
@@ -532,14 +529,13 @@ namespace NorreVan
                     }
                     // A device is kept when its name occurs anywhere in this string, so a name
                     // matching only part of an entry is kept as well.
-                    if ("ACSE_USB,Battery Charger ACSE_1000_01;".IndexOf(DeviceDescription[0].DeviceName) >= 0)
+                    if (NorreVan.SupportedFTDIDevices.IndexOf(DeviceDescription[0].DeviceName) >= 0)
                     {
                         DeviceDescription[0].DeviceNr = i - 1;
                         DeviceDescription[0].SerialNumber = FTDIAccess.GetDeviceSerialNumber(i - 1);
                         ftdiDescriptions.Add(DeviceDescription[0]);
                     }
                 }
-                DeviceDescription = new sFTDIDeviceDescription[ftdiDescriptions.Count];
                 DeviceDescription = (sFTDIDeviceDescription[])ftdiDescriptions.ToArray(typeof(sFTDIDeviceDescription));
             }
         }
