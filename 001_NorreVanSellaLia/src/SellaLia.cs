@@ -234,11 +234,11 @@ namespace NorreVan.SellaLia
 								// goes next to the executable.
 								if(args.Length == 2)
 								{
-									DirectoryInfo di2 = new DirectoryInfo(args[1].ToString());
+									DirectoryInfo di2 = new DirectoryInfo(args[1]);
 
 									if(di2.Exists)
 									{
-										mySettings.FileName = args[1].ToString() + "\\" + GetFileName('F', SelectedFTDIDevice);
+										mySettings.FileName = args[1] + "\\" + GetFileName('F', SelectedFTDIDevice);
 										dirExist = true;
 									}
 									else
@@ -273,11 +273,11 @@ namespace NorreVan.SellaLia
 
 								if(args.Length == 2)
 								{
-									DirectoryInfo di = new DirectoryInfo(args[1].ToString());
+									DirectoryInfo di = new DirectoryInfo(args[1]);
 
 									if(di.Exists)
 									{
-										mySettings.FileName = args[1].ToString() + "\\" + GetFileName('E', SelectedFTDIDevice);
+										mySettings.FileName = args[1] + "\\" + GetFileName('E', SelectedFTDIDevice);
 										dirExist2 = true;
 									}
 									else
@@ -343,7 +343,7 @@ namespace NorreVan.SellaLia
 			System.Console.WriteLine("   Firmware-Update VAS 5903 / VAS 5905");
 			System.Console.WriteLine("");
 			System.Console.WriteLine("   Last change:\t\t2007-11-21 10:39");
-			System.Console.WriteLine("   Product version:\t" + System.Windows.Forms.Application.ProductVersion.ToString());
+			System.Console.WriteLine("   Product version:\t" + System.Windows.Forms.Application.ProductVersion);
 			System.Console.WriteLine("============================================");
 		}
 

@@ -131,7 +131,7 @@ namespace NorreVan.SellaLia
 			string firmwareversion;
 			
 			byte[] inbuf;
-			Encoding unicode = Encoding.UTF8;
+			Encoding utf8 = Encoding.UTF8;
 			FTDICommunication FTDIdevice=null;
 			
 			try
@@ -221,7 +221,7 @@ namespace NorreVan.SellaLia
 				{
 					liTest.Text = Convert.ToString(SellaLia.V[i].SerialNumber);
 					liTest.Tag = i;
-					liTest.SubItems.Add(unicode.GetString(SellaLia.V[i].DeviceName));
+					liTest.SubItems.Add(utf8.GetString(SellaLia.V[i].DeviceName));
 					// Three version bytes joined with dots, e.g. {2, 1, 0} gives "2.1.0".
 					firmwareversion = SellaLia.V[i].FirmwareVersion[0] + "." + SellaLia.V[i].FirmwareVersion[1] + "." + SellaLia.V[i].FirmwareVersion[2];
 					liTest.SubItems.Add(firmwareversion);
@@ -340,7 +340,7 @@ namespace NorreVan.SellaLia
 			openFileDialog1.RestoreDirectory = true;
 			if (openFileDialog1.ShowDialog() == DialogResult.OK)
 			{
-				SellaLia.mySettings.FileName = openFileDialog1.FileName.ToString();
+				SellaLia.mySettings.FileName = openFileDialog1.FileName;
 				// The type is the text after the last dot, compared case-sensitively:
 				// "C:\fw\charger.bcf" gives "bcf", while "CHARGER.BCF" gives "BCF" and is refused.
 				// Without a dot, LastIndexOf returns -1 and the whole path becomes the type.
@@ -411,7 +411,7 @@ namespace NorreVan.SellaLia
 		/// </summary>
 		private void ActualiseListView(int DevNr, string FirmwareVers)
 		{
-			Encoding unicode = Encoding.UTF8;
+			Encoding utf8 = Encoding.UTF8;
 			listView1.Items.Clear();
 			for(int i=0;i<SellaLia.FTDIDeviceList.Length;i++)
 			{
@@ -420,7 +420,7 @@ namespace NorreVan.SellaLia
 				ListViewItem liTest = new ListViewItem();
 				liTest.Text = Convert.ToString(SellaLia.V[i].SerialNumber);
 				liTest.Tag = i;
-				liTest.SubItems.Add(unicode.GetString(SellaLia.V[i].DeviceName));
+				liTest.SubItems.Add(utf8.GetString(SellaLia.V[i].DeviceName));
 				string firmwareversion;
 				if(DevNr == i)
 				{
@@ -442,7 +442,7 @@ namespace NorreVan.SellaLia
 		private void btnReadMemory_Click(object sender, System.EventArgs e)
 		{
 			bool isFolderSelected=false;
-			bool readWriteNOKFlag = false;
+			bool readMemoryOKFlag = false;
 			FTDICommunication FTDIdevice=null;
 			folderBrowserDialog1.Description = "Select the directory that you want to use as storage space.";
 			folderBrowserDialog1.SelectedPath = Application.StartupPath;
@@ -470,8 +470,7 @@ namespace NorreVan.SellaLia
 					UpdateFileSelected=false;
 					UpdateFileAsArgument=false;
 					ReadWriteEeprom.Read(ref FTDIdevice, ref SellaLia.mySettings, ref SellaLia.V[selectedFTDIDeviceListDevice]);
-                    // True only when Read returned without throwing, despite the name.
-                    readWriteNOKFlag = true;
+                    readMemoryOKFlag = true;
 				}
 				catch(Exception err)
 				{
@@ -481,7 +480,7 @@ namespace NorreVan.SellaLia
 				{
 					if(FTDIdevice!=null)	FTDIdevice.Dispose();
 				}
-                if (readWriteNOKFlag)
+                if (readMemoryOKFlag)
 				{
                     MessageBox.Show("Read memory successfully completed!", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				}
@@ -495,7 +494,7 @@ namespace NorreVan.SellaLia
         private void frmSellaLia_Load(object sender, System.EventArgs e)
         {
             // The version shown is the assembly's product version.
-            lblInfo.Text = "==============================\n" + "\n     Example Charger Company\n" + "\nFirmware-Update VAS 5903 / VAS 5905\n" +"\n    Product Version:\t" + Application.ProductVersion.ToString() + "\n" + "\n" + "==============================";
+            lblInfo.Text = "==============================\n" + "\n     Example Charger Company\n" + "\nFirmware-Update VAS 5903 / VAS 5905\n" +"\n    Product Version:\t" + Application.ProductVersion + "\n" + "\n" + "==============================";
         }
 
 		/// <summary>

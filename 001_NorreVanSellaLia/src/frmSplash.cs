@@ -30,7 +30,7 @@ namespace NorreVan.SellaLia
 			// Erforderlich für die Windows Form-Designerunterstätzung
 			InitializeComponent();
 
-			lblVers.Text ="Softwareversion: "+ Application.ProductVersion.ToString();
+			lblVers.Text ="Softwareversion: "+ Application.ProductVersion;
 		}
 
 		/// <summary>
