@@ -82,7 +82,7 @@ namespace NorreVan.SellaLia
                 Settings.StartAddress = V.DataStart;
                 Settings.EndAddress = V.DataStart + V.DataSize;
             }
-            Settings.EncryptionMethod = (byte)1;
+            Settings.EncryptionMethod = 1;
             // Key is the sum of the three version bytes, wrapped to one byte: 1+2+3 = 6; 0xFF
             // three times gives 765 % 256 = 253.
             Settings.EncryptionKey = (byte)((V.FirmwareVersion[0] + V.FirmwareVersion[1] + V.FirmwareVersion[2]) % 256);
@@ -120,8 +120,8 @@ namespace NorreVan.SellaLia
             // Unlike Read, there is no 0xFF special case; the reported data area is always used.
             Settings.StartAddress = V.DataStart;
             Settings.EndAddress = V.DataStart + V.DataSize;
-            Settings.EncryptionMethod = (byte)0;
-            Settings.EncryptionKey = (byte)0;
+            Settings.EncryptionMethod = 0;
+            Settings.EncryptionKey = 0;
             bParameter = new byte[2];
             bParameter[0] = 0x00;
             bParameter[1] = 0x00;

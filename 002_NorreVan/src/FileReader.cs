@@ -345,9 +345,9 @@ namespace NorreVan
                     CRC crc = new CRC();
                     crc.InitCRC(CRC.CRCCode.CRC_32);
                     // CRC-32 is taken over the stored bytes, before any unpacking.
-                    uint kkk = (uint)crc.crctablefast(BinaryDataArray);
+                    uint CalculatedCRC = crc.crctablefast(BinaryDataArray);
 
-                    if (kkk == CentralDirectory.Files[0].CRC)
+                    if (CalculatedCRC == CentralDirectory.Files[0].CRC)
                     {
                         // Start address and encryption settings are copied only after the CRC
                         // matches.
@@ -444,9 +444,9 @@ namespace NorreVan
 
                     CRC crc = new CRC();
                     crc.InitCRC(CRC.CRCCode.CRC_32);
-                    uint kkk = (uint)crc.crctablefast(BinaryDataArray);
+                    uint CalculatedCRC = crc.crctablefast(BinaryDataArray);
 
-                    if (kkk == CentralDirectory.Files[0].CRC)
+                    if (CalculatedCRC == CentralDirectory.Files[0].CRC)
                     {
                         settings.StartAddress = CentralDirectory.Files[0].StartAddress;
                         settings.EncryptionMethod = CentralDirectory.EncryptionMethod;
