@@ -623,7 +623,6 @@ namespace Torvavel.Welding.Xplorer.Backup
                 return null;
             }
             Byte[] result = new Byte[length];
-            result.Initialize ();
             for (int i = 0; i < length; i++)
                 result[i] = dest[i];
             Module.free ((void *)dest);
@@ -652,7 +651,6 @@ namespace Torvavel.Welding.Xplorer.Backup
                 return null;
             }
             Byte[] result = new Byte[length];
-            result.Initialize ();
             for (int i = 0; i < length; i++)
                 result[i] = dest[i];
             Module.free ((void *)dest);

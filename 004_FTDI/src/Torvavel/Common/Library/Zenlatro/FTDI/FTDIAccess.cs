@@ -183,9 +183,7 @@ namespace Torvavel.Common.Library.Zenlatro.FTDI
 		static FTDIAccess()
 		{
 			// A shared zero-length array, created once for every instance of the class.
-			byte[] array = new byte[0];
-			array.Initialize();
-			FTDIAccess.zeroDatas = array;
+			FTDIAccess.zeroDatas = new byte[0];
 			// This runs once per AppDomain, before the first use of FTDIAccess.
 			Module.LoadDriver();
 		}
